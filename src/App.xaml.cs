@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MimeLix.Windows;
+
+public partial class App : Application
+{
+}
