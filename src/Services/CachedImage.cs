@@ -840,10 +840,3 @@ public static class CachedImage
         return $"[sourceHash={LogSanitizer.HashIdentifier(source)}]";
     }
 }
-
-public readonly record struct CachedImageMemorySnapshot(
-    int ThumbnailCount,
-    long ThumbnailBytes,
-    int ArtworkCount,
-    long ArtworkBytes,
-    long BudgetBytes);

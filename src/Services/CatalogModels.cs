@@ -1,9 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using MimeLix.Native.Models;
 
 namespace MimeLix.Windows.Services;
+
+public enum CatalogKind
+{
+    Live,
+    Vod,
+    Series,
+}
 
 public sealed record StreamItem(
     int Id,

@@ -195,3 +195,13 @@ public static class EpgCacheQuota
 
     private sealed record CacheFile(string Path, long Length, DateTime LastWriteUtc);
 }
+
+public sealed partial class EpgDownloadLimitExceededException
+{
+    public EpgDownloadLimitExceededException(long maximumBytes, long observedBytes)
+        : base($"EPG download exceeds the limit: {observedBytes} of at most {maximumBytes} bytes.")
+    {
+        MaximumBytes = maximumBytes;
+        ObservedBytes = observedBytes;
+    }
+}

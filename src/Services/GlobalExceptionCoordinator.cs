@@ -60,3 +60,10 @@ public sealed class GlobalExceptionCoordinator
         catch { /* terminal path must remain deterministic */ }
     }
 }
+
+public enum GlobalExceptionHandlingOutcome
+{
+    Continued,
+    FatalAlreadyInProgress,
+    FatalStarted,
+}

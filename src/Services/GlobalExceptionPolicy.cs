@@ -109,3 +109,9 @@ public static class GlobalExceptionPolicy
         return exception;
     }
 }
+
+public enum GlobalExceptionDisposition
+{
+    Continue,
+    Terminate,
+}

@@ -27,3 +27,10 @@ public sealed class HomeSession
         return HeroItems[index];
     }
 }
+
+/// <summary>How a home row picks its titles: the newest first, or a varied selection.</summary>
+public enum HomeRowSelectionMode
+{
+    Recent,
+    Discover,
+}

@@ -1,4 +1,3 @@
-using MimeLix.Core.Models;
 
 namespace MimeLix.Windows.Services;
 

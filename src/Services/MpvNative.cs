@@ -11,34 +11,35 @@ internal static class MpvNative
     public const string DllName = "libmpv-2.dll";
 
     // mpv_format constants
-    public const int MpvFormatNone   = 0;
-    public const int MpvFormatString = 1;
-    public const int MpvFormatFlag   = 3;
-    public const int MpvFormatInt64  = 4;
-    public const int MpvFormatDouble = 5;
+    public const int FORMAT_NONE     = 0;
+    public const int FORMAT_STRING   = 1;
+    public const int FORMAT_FLAG     = 3;
+    public const int FORMAT_INT64    = 4;
+    public const int FORMAT_DOUBLE   = 5;
 
     // mpv_event_id constants
-    public const int MpvEventNone             = 0;
+    public const int MPV_EVENT_NONE           = 0;
     /// <summary>
     /// Values are fixed by libmpv's enums; gaps are ids not listed here.
     /// </summary>
-    public const int MpvEventShutdown         = 1;
-    public const int MpvEventLogMessage       = 2;
-    public const int MpvEventGetPropertyReply = 3;
-    public const int MpvEventSetPropertyReply = 4;
-    public const int MpvEventCommandReply     = 5;
-    public const int MpvEventStartFile        = 6;
-    public const int MpvEventEndFile          = 7;
-    public const int MpvEventFileLoaded       = 8;
-    public const int MpvEventIdle             = 11;
-    public const int MpvEventTick             = 14;
-    public const int MpvEventPropertyChange   = 22;
+    public const int MPV_EVENT_SHUTDOWN       = 1;
+    public const int MPV_EVENT_LOG_MESSAGE    = 2;
+    public const int MPV_EVENT_GET_PROPERTY_REPLY = 3;
+    public const int MPV_EVENT_SET_PROPERTY_REPLY = 4;
+    public const int MPV_EVENT_COMMAND_REPLY  = 5;
+    public const int MPV_EVENT_START_FILE     = 6;
+    public const int MPV_EVENT_END_FILE       = 7;
+    public const int MPV_EVENT_FILE_LOADED    = 8;
+    public const int MPV_EVENT_IDLE           = 11;
+    public const int MPV_EVENT_TICK           = 14;
+    public const int MPV_EVENT_PROPERTY_CHANGE = 22;
 
     // mpv_end_file_reason constants
-    public const int MpvEndFileEof      = 0;
-    public const int MpvEndFileStop     = 2;
-    public const int MpvEndFileError    = 4;
-    public const int MpvEndFileRedirect = 5;
+    public const int MPV_END_FILE_REASON_EOF     = 0;
+    public const int MPV_END_FILE_REASON_STOP    = 2;
+    public const int MPV_END_FILE_REASON_QUIT    = 3;
+    public const int MPV_END_FILE_REASON_ERROR   = 4;
+    public const int MPV_END_FILE_REASON_REDIRECT = 5;
 
     /// <summary>
     /// Field order and sizes mirror native mpv_event; ReplyUserdata sits at offset 8, and

@@ -393,7 +393,7 @@ public sealed class MpvPlayer : IPlaybackAdapter, IDisposable, IPlaybackStatusSo
             return 0L;
         }
         if (MpvNative.mpv_get_property(
-                _handle, "demuxer-cache-duration", MpvNative.FORMAT_DOUBLE, out var secs) >= 0
+                _handle, "demuxer-cache-duration", MpvNative.FORMAT_DOUBLE, out double secs) >= 0
             && secs > 0d && !double.IsNaN(secs) && !double.IsInfinity(secs))
         {
             return (long)(secs * 1000d);

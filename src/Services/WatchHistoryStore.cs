@@ -977,13 +977,6 @@ public sealed class WatchHistoryStore
             Genre: Genre,
             Cast: Cast,
             Director: Director,
-            StreamUrl: "",
-            ContainerExtension: "",
-            RemoteSubtitleUrl: "",
-            RatingScore: 0,
-            SeriesId: SeriesId,
-            ContentLength: 0,
-            AudioLanguages: "",
-            AudioCodec: ""));
+            SeriesId: SeriesId));
     }
 }
