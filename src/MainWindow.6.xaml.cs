@@ -18,6 +18,32 @@ namespace MimeLix.Windows;
 
 public partial class MainWindow : Window, IDisposable
 {
+    private AppViewQualityInfo _appViewQualityInfo = FallbackViewQuality;
+    // Set only where a collapsed template is swapped in; left null, the search box takes the
+    // simple visual-state path.
+    private ControlTemplate? _collapsedGlobalSearchTemplate;
+    private bool _isBuilderGlobalSearchTemplateActive;
+    private bool _isChannelNumberEntryActive;
+    // Digits typed so far for the channel-number jump.
+    private string _channelNumberInput = "";
+    private DateTime _channelNumberBufferStartedAt;
+    private System.Windows.Threading.DispatcherTimer? _channelNumberCommitTimer;
+    private readonly SemaphoreSlim _channelNumberGate = new(1, 1);
+
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        _appViewQualityInfo = DetectAppViewQuality(this);
+        ApplyAppViewQuality();
+    }
+
+    protected override void OnDpiChanged(DpiScale oldDpi, DpiScale newDpi)
+    {
+        base.OnDpiChanged(oldDpi, newDpi);
+        _appViewQualityInfo = DetectAppViewQuality(this);
+        ApplyAppViewQuality();
+    }
+
     private void ApplyAppViewQuality(AppViewQualityInfo? info = null)
     {
         var currentViewQualityInfo = info ?? _appViewQualityInfo;
@@ -492,6 +518,59 @@ public partial class MainWindow : Window, IDisposable
 
         await CommitChannelNumberAsync();
         return true;
+    }
+
+    /// <summary>
+    /// Digit batches are handled one at a time, in the order they were typed.
+    /// </summary>
+    private async Task EnqueueChannelNumbersAsync(IEnumerable<char> digits)
+    {
+        var pending = digits.ToArray();
+        await _channelNumberGate.WaitAsync();
+        try
+        {
+            await HandlePossibleChannelDigitsAsync(pending);
+        }
+        finally
+        {
+            _channelNumberGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Number N jumps to the N-th channel of the list as shown (1-based). Selecting it plays it
+    /// through LiveChannelListBox_SelectionChanged.
+    /// </summary>
+    private async Task CommitChannelNumberAsync()
+    {
+        _channelNumberCommitTimer?.Stop();
+        var input = _channelNumberInput;
+        _channelNumberInput = "";
+        _isChannelNumberEntryActive = false;
+        if (!int.TryParse(input, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var number)
+            || number <= 0)
+        {
+            HideChannelQuickJump();
+            return;
+        }
+
+        if (number > _liveChannelCollection.Count)
+        {
+            ShowChannelQuickJump($"Canal {number} nao encontrado");
+            await Task.Delay(900);
+            // Digits typed during the message start a new entry, which stays on screen.
+            if (_channelNumberInput.Length == 0)
+            {
+                ClearChannelQuickJump();
+            }
+
+            return;
+        }
+
+        var channel = _liveChannelCollection[number - 1];
+        LiveChannelListBox.SelectedItem = channel;
+        LiveChannelListBox.ScrollIntoView(channel);
+        HideChannelQuickJump();
     }
 
     private void ClearChannelQuickJump()
