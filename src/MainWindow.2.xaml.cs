@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using MimeLix.Windows.Services;
-using MimeLix.Windows.ViewModels;
 using Forms = System.Windows.Forms;
 
 namespace MimeLix.Windows;

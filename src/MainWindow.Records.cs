@@ -4,9 +4,7 @@ namespace MimeLix.Windows;
 
 public partial class MainWindow
 {
-    private sealed partial record HomeContinueCard;
-
-    private sealed record HomeContentRow(string Title, IReadOnlyList<HomeContentCard> Items);
+    private sealed record HomeContentRow(string Title, IReadOnlyList<HomeContentCard> Items, string Kind = "", params string[] Query);
 
     private sealed record LiveQualityOption(StreamItem Channel, string Label, string Quality);
 

@@ -381,11 +381,11 @@ public partial class MainWindow
         UpdateHomeContinueCard();
     }
 
-    private void PersistPlaybackProgress(bool force = false)
+    private void PersistPlaybackProgress(bool force = false, bool finished = false)
     {
         var item = _currentCatalogPlaybackItem;
         if (item is null) return;
-        var result = _continuity.PersistProgress(item, force);
+        var result = _continuity.PersistProgress(item, force || finished, finished);
         // Episode cards and the continue card are refreshed only when progress was actually saved.
         if (!result.Saved)
             return;
