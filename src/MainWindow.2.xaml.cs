@@ -182,6 +182,7 @@ public partial class MainWindow : Window
 
     private void UpdateHomeContinueNavigation(ScrollViewer? scroller)
     {
+        UpdateHomeContinueScrollButtons();
         if (scroller is null)
         {
             return;
@@ -549,7 +550,7 @@ public partial class MainWindow : Window
             if (rowLoadSucceeded)
             {
                 _homeSession.VisualsLoadedAt = DateTimeOffset.UtcNow;
-                if (hadExistingRows)
+                if (hadExistingRows && RowsChanged(HomeRowsItemsControl.ItemsSource as IReadOnlyList<HomeContentRow> ?? [], progressiveRows))
                 {
                     HomeRowsItemsControl.ItemsSource = progressiveRows;
                 }

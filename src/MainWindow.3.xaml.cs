@@ -583,6 +583,7 @@ public partial class MainWindow : Window
 
     private void GlobalSearchTextBox_TextChanged(object? sender, TextChangedEventArgs e)
     {
+        _ = ApplyCollapsedGlobalSearchTextBoxVisualStateAsync(GlobalSearchTextBox.Text, GlobalSearchTextBox.IsKeyboardFocusWithin);
         GlobalSearchPlaceholderTextBlock.Visibility = string.IsNullOrWhiteSpace(GlobalSearchTextBox.Text)
             ? Visibility.Visible
             : Visibility.Collapsed;

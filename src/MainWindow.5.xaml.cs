@@ -366,6 +366,13 @@ public partial class MainWindow : Window, IDisposable
             return;
         }
 
+        if (!typing && e.Key == Key.G && _currentLiveItem != null)
+        {
+            TogglePlayerInfo();
+            e.Handled = true;
+            return;
+        }
+
         if (e.Key != Key.Escape)
             return;
 
