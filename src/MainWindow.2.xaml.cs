@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using MimeLix.Windows.Services;
-using MimeLix.Windows.ViewModels;
 using Forms = System.Windows.Forms;
 
 namespace MimeLix.Windows;
@@ -183,6 +182,7 @@ public partial class MainWindow : Window
 
     private void UpdateHomeContinueNavigation(ScrollViewer? scroller)
     {
+        UpdateHomeContinueScrollButtons();
         if (scroller is null)
         {
             return;
@@ -550,7 +550,7 @@ public partial class MainWindow : Window
             if (rowLoadSucceeded)
             {
                 _homeSession.VisualsLoadedAt = DateTimeOffset.UtcNow;
-                if (hadExistingRows)
+                if (hadExistingRows && RowsChanged(HomeRowsItemsControl.ItemsSource as IReadOnlyList<HomeContentRow> ?? [], progressiveRows))
                 {
                     HomeRowsItemsControl.ItemsSource = progressiveRows;
                 }
