@@ -263,4 +263,144 @@ public partial class MainWindow : Window, IDisposable
         string ImageSource,
         double Progress,
         long PositionMs);
+
+    /// <summary>
+    /// Normalized title words without stop words, numbers and words of one or two letters, e.g.
+    /// "Velozes e Furiosos 7 (Dublado)" gives ["velozes", "furiosos"].
+    /// </summary>
+    private static string[] RecommendationWords(string name)
+    {
+        return NormalizeForSearch(name ?? string.Empty)
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            .Where(word => word.Length > 2 && !word.All(char.IsDigit) && !RecommendationStopWords.Contains(word))
+            .Distinct()
+            .ToArray();
+    }
+
+    /// <summary>
+    /// Splits a list field such as "Acao, Aventura" or "Action & Adventure" into at most max
+    /// normalized entries.
+    /// </summary>
+    private static string[] RecommendationTokens(string value, int max)
+    {
+        return (value ?? string.Empty)
+            .Split(new[] { ',', '/', '|', ';', '&' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(NormalizeForSearch)
+            .Where(token => token.Length > 1)
+            .Distinct()
+            .Take(max)
+            .ToArray();
+    }
+
+    /// <summary>
+    /// The first two title words before any subtitle, bracket or sequel number, so "Toy Story 3"
+    /// and "Toy Story (1995)" both give "toy story" and "Vingadores: Ultimato" gives "vingadores".
+    /// Roman numerals are dropped as sequel numbers. Empty when no word is left.
+    /// </summary>
+    private static string RecommendationFranchiseKey(string name)
+    {
+        var head = name ?? string.Empty;
+        foreach (var separator in new[] { ":", " - ", "(", "[" })
+        {
+            var index = head.IndexOf(separator, StringComparison.Ordinal);
+            if (index > 0)
+            {
+                head = head[..index];
+            }
+        }
+
+        return string.Join(' ', RecommendationWords(head)
+            .Where(word => !word.All(character => character is 'i' or 'v' or 'x'))
+            .Take(2));
+    }
+
+    /// <summary>
+    /// Ranks the loaded catalog against the title on the detail page and shows the best matches
+    /// in CatalogRecommendationsPanel; hides the panel when none reaches the minimum score.
+    /// </summary>
+    private void ShowCatalogRecommendations()
+    {
+        var item = _selectedCatalogItem;
+        if (item is null || item.Kind == CatalogKind.Live)
+        {
+            CatalogRecommendationsPanel.Visibility = Visibility.Collapsed;
+            return;
+        }
+
+        TaskObserver.Forget(LoadCatalogRecommendationsAsync(item), "catalog-recommendations");
+    }
+
+    private async Task LoadCatalogRecommendationsAsync(StreamItem item)
+    {
+        // A newer detail page, or closing it, makes this ranking stale.
+        using var load = _catalogSession.BeginRecommendationLoad();
+        var cancellationToken = load.Token;
+        // Both lists are read here on the UI thread; the ranking runs on a worker over this copy.
+        var candidates = _catalogSourceItems.Concat(_catalogCrossSearchItems).ToList();
+        IReadOnlyList<StreamItem> ranked;
+        try
+        {
+            ranked = await Task.Run(() =>
+            {
+                var profile = RecommendationProfile.From(item);
+                return (IReadOnlyList<StreamItem>)candidates
+                    .Where(candidate => candidate.Kind == item.Kind && candidate.Id != item.Id && !candidate.IsSeriesEpisode)
+                    .DistinctBy(candidate => candidate.Id)
+                    .Select(candidate => (Item: candidate, Score: ScoreRecommendation(profile, RecommendationProfile.From(candidate))))
+                    .Where(entry => entry.Score >= RecommendationProfile.MinScore)
+                    .OrderByDescending(entry => entry.Score)
+                    .ThenBy(entry => entry.Item.Name, StringComparer.OrdinalIgnoreCase)
+                    .Take(12)
+                    .Select(entry => entry.Item)
+                    .ToList();
+            }, cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        if (!load.IsCurrent)
+        {
+            return;
+        }
+
+        CatalogRecommendationsItemsControl.ItemsSource = ranked;
+        var visibility = ranked.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        // In the cinema layout the panel stays hidden and shows again on leaving it.
+        if (_catalogCinemaLayoutActive)
+        {
+            _catalogCinemaRecommendationsVisibility = visibility;
+        }
+        else
+        {
+            CatalogRecommendationsPanel.Visibility = visibility;
+        }
+    }
+
+    /// <summary>
+    /// Same franchise 60; each shared title word 15 (at most 30), genre 20 (at most 40), cast
+    /// member 15 (at most 45), director 25; released within three years of each other 10. So the
+    /// franchise alone, or two genres and one actor, reach MinScore 55, while a genre, a title
+    /// word and the year do not.
+    /// </summary>
+    private static int ScoreRecommendation(RecommendationProfile profile, RecommendationProfile candidate)
+    {
+        var score = 0;
+        if (profile.FranchiseKey.Length > 0 && profile.FranchiseKey == candidate.FranchiseKey)
+        {
+            score += 60;
+        }
+
+        score += Math.Min(30, 15 * profile.TitleWords.Intersect(candidate.TitleWords).Count());
+        score += Math.Min(40, 20 * profile.Genres.Intersect(candidate.Genres).Count());
+        score += Math.Min(45, 15 * profile.Cast.Intersect(candidate.Cast).Count());
+        score += 25 * profile.Directors.Intersect(candidate.Directors).Count();
+        if (profile.Year > 0 && candidate.Year > 0 && Math.Abs(profile.Year - candidate.Year) <= 3)
+        {
+            score += 10;
+        }
+
+        return score;
+    }
 }
