@@ -570,6 +570,12 @@ public partial class MainWindow : Window
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
         }
+        catch (MimeLixApiException error)
+        {
+            // Remembered before the finally block asks whether the server caused the failure.
+            RecordListFailure(error, cancellationToken);
+            throw;
+        }
         finally
         {
             // The error panel only replaces the loading panel when there were no earlier rows.

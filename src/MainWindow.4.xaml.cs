@@ -630,5 +630,63 @@ namespace MimeLix.Windows
             _updateDismissed = true;
             UpdateBanner.Visibility = Visibility.Collapsed;
         }
+
+        private UpstreamHealth? _upstreamHealth;
+
+        /// <summary>
+        /// List loads report to the health record: RecordListFailure counts server failures and
+        /// ListLoadSucceeded clears them. On the third failure in a row, at most once a minute,
+        /// FailOverUpstreamAsync moves the session to another saved server.
+        /// </summary>
+        private void InitializeUpstreamFailover()
+        {
+            _upstreamHealth = new UpstreamHealth();
+        }
+
+        /// <summary>
+        /// Probes the saved servers after the current one, in order, with the signed-in account. The
+        /// first that accepts it becomes the session's server and moves to the front of the saved
+        /// list, as a login would do. With none answering, the session stays where it is.
+        /// </summary>
+        private async Task FailOverUpstreamAsync()
+        {
+            var current = _apiClient.Upstream;
+            var username = UsernameTextBox.Text.Trim();
+            var password = PasswordBox.Password;
+            if (_upstreamFailoverRunning || string.IsNullOrEmpty(current) || username.Length == 0)
+                return;
+
+            _upstreamFailoverRunning = true;
+            try
+            {
+                var cancellationToken = _windowLifetimeCts.Token;
+                var servers = XtreamLogin.WithWinnerFirst(current, AppSettingsStore.Load().SavedDnsList);
+                foreach (var server in servers.Skip(1))
+                {
+                    var probe = await XtreamLogin.ProbeAsync(server, username, password, cancellationToken);
+                    // A closed window, a logout or a new login during the probe ends the failover.
+                    if (cancellationToken.IsCancellationRequested ||
+                        !string.Equals(_apiClient.Upstream, current, StringComparison.OrdinalIgnoreCase))
+                        return;
+                    if (probe.Kind != XtreamLogin.ProbeKind.Ok)
+                        continue;
+
+                    _apiClient.UseXtreamAccount(username, password, server);
+                    _upstreamHealth?.Reset();
+                    var settings = AppSettingsStore.Load();
+                    settings.LastWorkingDns = server;
+                    settings.SavedDnsList = XtreamLogin.WithWinnerFirst(server, servers).ToList();
+                    AppSettingsStore.Save(settings);
+                    PerformanceLog.Write($"Upstream failover from={LogSanitizer.DescribeUrl(current)} to={LogSanitizer.DescribeUrl(server)}");
+                    return;
+                }
+
+                PerformanceLog.Write($"Upstream failover found no other server from={LogSanitizer.DescribeUrl(current)}");
+            }
+            finally
+            {
+                _upstreamFailoverRunning = false;
+            }
+        }
     }
 }

@@ -267,6 +267,7 @@ public partial class MainWindow
         }
         catch (MimeLixApiException exception)
         {
+            RecordListFailure(exception, CancellationToken.None);
             LiveCategoryCountTextBlock.Text = "Falha ao carregar";
             LiveStatusTextBlock.Text = exception.Message;
         }
@@ -563,6 +564,7 @@ public partial class MainWindow
                 return;
             }
 
+            RecordListFailure(exception, cancellationToken);
             _currentLiveChannels = Array.Empty<StreamItem>();
             UpdateLiveQualityOptions(null);
             LiveChannelCountTextBlock.Text = "0";
