@@ -605,4 +605,200 @@ public partial class MainWindow : Window
             loadCts.Dispose();
         }
     }
+
+    private async Task<HomeContentRow?> BuildHomeContentRowAsync(
+        string heading,
+        CatalogKind kind,
+        string[] query,
+        HashSet<string> usedIds,
+        HashSet<string> usedNames,
+        HomeRowSelectionMode selectionMode,
+        CancellationToken cancellationToken)
+    {
+        CatalogCategory? category;
+        IReadOnlyList<StreamItem> streams;
+        try
+        {
+            // Both kinds' categories were fetched before any row is built, so this reads the
+            // client's copy. Hints are tried in order; the first category containing one wins.
+            IReadOnlyList<CatalogCategory> categories = await _apiClient.GetCategoriesAsync(kind, cancellationToken).ConfigureAwait(true);
+            category = query
+                .Select(NormalizeForSearch)
+                .Select(hint => categories.FirstOrDefault(candidate => NormalizeForSearch(candidate.Name).Contains(hint, StringComparison.OrdinalIgnoreCase)))
+                .FirstOrDefault(candidate => candidate is not null);
+            // A brand row without its category is left out. The newest titles can still come from
+            // the whole catalog.
+            if (category is null && selectionMode != HomeRowSelectionMode.Recent)
+            {
+                return null;
+            }
+
+            await _homeCatalogRequestThrottle.WaitAsync(cancellationToken).ConfigureAwait(true);
+            try
+            {
+                streams = await _apiClient.GetStreamsAsync(kind, category?.Id, cancellationToken).ConfigureAwait(true);
+            }
+            finally
+            {
+                _homeCatalogRequestThrottle.Release();
+            }
+        }
+        catch (Exception error) when (!cancellationToken.IsCancellationRequested)
+        {
+            // A failed row is only a missing row, so the rows that did load still show. A server
+            // failure is remembered, which lets the caller schedule a retry when no row loaded.
+            RecordListFailure(error, cancellationToken);
+            PerformanceLog.Write($"Home row failed heading={heading} error={DescribeException(error)}");
+            return null;
+        }
+
+        ListLoadSucceeded();
+        // Recent puts the newest additions first. Discover shuffles with a seed that changes once a
+        // day, so the 20-minute refresh keeps the row and the next day brings other titles.
+        Random random = new(DateOnly.FromDateTime(DateTime.Today).DayNumber);
+        IEnumerable<StreamItem> ordered = selectionMode == HomeRowSelectionMode.Recent
+            ? streams.OrderByDescending(item => item.AddedAtUnix)
+            : streams.OrderBy(_ => random.Next());
+        Dictionary<string, string>? fallbackImages = null;
+        List<HomeContentCard> cards = new();
+        foreach (StreamItem item in ordered)
+        {
+            // The sets are shared by every row, so a title shown in one row is skipped by the next,
+            // also when it comes back under another id.
+            string name = NormalizeForSearch(item.Name);
+            if (item.Id <= 0 || usedIds.Contains($"{item.Kind}:{item.Id}") || usedNames.Contains(name))
+            {
+                continue;
+            }
+
+            usedIds.Add($"{item.Kind}:{item.Id}");
+            usedNames.Add(name);
+            string image = HomeTileImageSource(item);
+            if (image.Length == 0)
+            {
+                // A copy of the same title that has art lends it its image.
+                fallbackImages ??= streams
+                    .Where(stream => HomeTileImageSource(stream).Length > 0)
+                    .GroupBy(stream => NormalizeForSearch(stream.Name), StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(group => group.Key, group => HomeTileImageSource(group.First()), StringComparer.OrdinalIgnoreCase);
+                image = FallbackHomeImage(fallbackImages, name);
+            }
+
+            string subtitle = string.Join(" · ", new[] { item.KindLabel, item.Year }.Where(value => !string.IsNullOrWhiteSpace(value)));
+            cards.Add(new HomeContentCard(
+                item,
+                item.Name,
+                subtitle,
+                ShortLogoText(category?.Name ?? item.KindLabel),
+                item.HasRating ? item.RatingBadge : string.Empty,
+                image));
+            if (cards.Count == 20)
+            {
+                break;
+            }
+        }
+
+        // Kind and Query take "Ver tudo" to the same catalog and category (see ParseHomeCardKind).
+        return cards.Count == 0
+            ? null
+            : new HomeContentRow(heading, cards, Kind: kind == CatalogKind.Series ? "series" : "filmes", Query: query);
+    }
+
+    private static string HomeTileImageSource(StreamItem item)
+    {
+        // Tiles show the poster; a title without one shows its backdrop.
+        return FirstFilled(item.PosterImage, item.Backdrop);
+    }
+
+    private async Task LoadHomeHeroAsync(CancellationTokenSource loadCts, CancellationToken cancellationToken)
+    {
+        // The banner takes its titles from the rows on screen: the first three of each row that
+        // have art.
+        StreamItem[] candidates = (HomeRowsItemsControl.ItemsSource as IEnumerable<HomeContentRow> ?? [])
+            .SelectMany(row => row.Items.Take(3))
+            .Where(card => card.ImageSource.Length > 0)
+            .Select(card => card.Item)
+            .ToArray();
+        if (candidates.Length == 0)
+        {
+            return;
+        }
+
+        // Each reload moves one title on, so the banner changes from one refresh to the next.
+        _homeHeroItems = candidates;
+        _homeHeroImageOffset = (_homeHeroImageOffset + 1) % candidates.Length;
+        StreamItem hero = _homeSession.GetHeroAt(0) ?? candidates[0];
+        if (hero.Kind == CatalogKind.Vod && string.IsNullOrWhiteSpace(hero.Backdrop))
+        {
+            // The movie's info brings the wide backdrop and the synopsis. Without it the list's own
+            // art still serves.
+            await _homeVisualLookupThrottle.WaitAsync(cancellationToken).ConfigureAwait(true);
+            try
+            {
+                hero = await _apiClient.GetVodInfoAsync(hero, cancellationToken).ConfigureAwait(true);
+            }
+            catch (Exception error) when (!cancellationToken.IsCancellationRequested)
+            {
+                PerformanceLog.Write($"Home hero info failed id={hero.Id} error={error.GetType().Name}");
+            }
+            finally
+            {
+                _homeVisualLookupThrottle.Release();
+            }
+        }
+
+        // Only the load that is still current may touch the banner.
+        if (cancellationToken.IsCancellationRequested || !ReferenceEquals(_homeVisualCts, loadCts))
+        {
+            return;
+        }
+
+        HomeHeroPoster.Tag = hero;
+        HomeHeroPoster.DataContext = hero;
+        HomeHeroPoster.Visibility = Visibility.Visible;
+    }
+
+    private async Task LoadHomeSummaryAsync(CancellationToken cancellationToken)
+    {
+        // The counts also warm each kind's categories, so the first visit to a section starts from
+        // the client's copy.
+        await Task.WhenAll(
+            LoadCategorySummaryAsync(CatalogKind.Live, HomeLiveSummaryTextBlock, cancellationToken),
+            LoadCategorySummaryAsync(CatalogKind.Vod, HomeMoviesSummaryTextBlock, cancellationToken),
+            LoadCategorySummaryAsync(CatalogKind.Series, HomeSeriesSummaryTextBlock, cancellationToken)).ConfigureAwait(true);
+    }
+
+    private async Task WarmupFullCatalogCachesAsync()
+    {
+        // At most once every 30 minutes. The full movie and series lists are fetched one after the
+        // other, so a later search over all categories is served from the client's copy.
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        if (now - _catalogWarmupAt < TimeSpan.FromMinutes(30))
+        {
+            return;
+        }
+
+        _catalogWarmupAt = now;
+        CancellationToken cancellationToken = _windowLifetimeCts.Token;
+        foreach (CatalogKind kind in new[] { CatalogKind.Vod, CatalogKind.Series })
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            await _homeCatalogRequestThrottle.WaitAsync(cancellationToken).ConfigureAwait(true);
+            try
+            {
+                IReadOnlyList<StreamItem> items = await _apiClient.GetStreamsAsync(kind, null, cancellationToken).ConfigureAwait(true);
+                PerformanceLog.Write($"Catalog warmup kind={kind} count={items.Count} elapsedMs={watch.ElapsedMilliseconds}");
+            }
+            catch (Exception error) when (!cancellationToken.IsCancellationRequested)
+            {
+                // Best effort: the next successful Home load tries again.
+                _catalogWarmupAt = DateTimeOffset.MinValue;
+                PerformanceLog.Write($"Catalog warmup failed kind={kind} error={error.GetType().Name}");
+            }
+            finally
+            {
+                _homeCatalogRequestThrottle.Release();
+            }
+        }
+    }
 }
