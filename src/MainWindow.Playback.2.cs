@@ -688,4 +688,10 @@ public partial class MainWindow
             Volatile.Write(ref _recoveryTickBusy, 0);
         }
     }
+
+    private bool IsLivePlaybackHost(MpvVideoHost host)
+    {
+        // Live plays in the inline view, which also fills the window in live fullscreen.
+        return ReferenceEquals(host, LiveVideoView) || ReferenceEquals(host, FullscreenVideoView);
+    }
 }

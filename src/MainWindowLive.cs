@@ -763,4 +763,30 @@ public partial class MainWindow
 
         LiveVideoView.EnsureSurfaceLayout();
     }
+
+    /// <summary>
+    /// Requests the playing channel again, as after a retry click or a stream format change. A
+    /// channel no longer on screen is left alone; the next play uses the new settings anyway.
+    /// </summary>
+    private void ReplayCurrentLiveIfVisible()
+    {
+        if (_currentLiveItem is not { } channel || LivePanel.Visibility != Visibility.Visible)
+        {
+            return;
+        }
+
+        TaskObserver.Forget(PlayLiveChannelAsync(channel), "live-replay");
+    }
+
+    private void ToggleLiveFullscreen()
+    {
+        if (_isLiveFullscreen)
+        {
+            ExitLiveFullscreen();
+        }
+        else
+        {
+            EnterLiveNativeFullscreen();
+        }
+    }
 }
