@@ -694,4 +694,92 @@ public partial class MainWindow
         // Live plays in the inline view, which also fills the window in live fullscreen.
         return ReferenceEquals(host, LiveVideoView) || ReferenceEquals(host, FullscreenVideoView);
     }
+
+    /// <summary>
+    /// One recovery pass. The engine decides: a live stream first gets one soft restart of the same
+    /// address; after that, and for movies and episodes always, the address is requested again and
+    /// the player reopens it. A movie or an episode resumes where it stopped.
+    /// </summary>
+    private async Task TryRecoverPlaybackCoreAsync()
+    {
+        (StreamItem? item, bool isCatalog) = GetPlaybackRecoveryContext();
+        if (item is null)
+        {
+            return;
+        }
+
+        PlaybackEngine.RecoveryAction action = _playbackEngine.EvaluateRecovery(item.Kind);
+        if (action == PlaybackEngine.RecoveryAction.None)
+        {
+            // EvaluateRecovery may have just used up the on-demand attempts. The state change to
+            // Error reports it, unless the state already was Error.
+            ShowPlaybackRecoveryFailureIfExhausted(item, isCatalog, "tentativas esgotadas");
+            return;
+        }
+
+        if (action == PlaybackEngine.RecoveryAction.SoftRestart && _playbackEngine.TrySoftRestart(item.Name))
+        {
+            ShowPlaybackRecoveryStatus(item, isCatalog);
+            return;
+        }
+
+        long resumeMs = isCatalog ? Math.Max(0, _playbackEngine.Position()) : 0;
+        _playbackEngine.BeginHardRecovery(item.Name);
+        ShowPlaybackRecoveryStatus(item, isCatalog);
+        try
+        {
+            string? liveExtension = item.Kind == CatalogKind.Live ? PreferredLiveExtension() : null;
+            PlayResponse play = await _apiClient.GetPlayAsync(item, liveExtension);
+            // A stop or a new play by the user ends the recovery while the address was requested.
+            (StreamItem? current, bool currentIsCatalog) = GetPlaybackRecoveryContext();
+            if (!_playbackEngine.RecoveryInProgress)
+            {
+                return;
+            }
+
+            if (current is null || current.Id != item.Id || current.Kind != item.Kind || currentIsCatalog != isCatalog)
+            {
+                _playbackEngine.CancelHardRecovery("playback-changed");
+                return;
+            }
+
+            if (isCatalog)
+            {
+                if (resumeMs > 0)
+                {
+                    _pendingResumeSeekMs = resumeMs;
+                }
+
+                _catalogCurrentPlay = play;
+                PlayCatalogWithPlayback(play);
+            }
+            else
+            {
+                PlayWithPlayback(play, false, item.Kind);
+                _currentLivePlay = play;
+            }
+
+            _playbackEngine.CompleteHardRecovery(item.Name);
+        }
+        catch (Exception ex)
+        {
+            if (!_playbackEngine.RecoveryInProgress)
+            {
+                return;
+            }
+
+            PerformanceLog.Write($"Playback recovery failed kind={item.Kind} id={item.Id} error={DescribeException(ex)}");
+            _playbackEngine.FailHardRecovery(ex.GetType().Name);
+            ShowPlaybackRecoveryFailureIfExhausted(item, isCatalog, ex is MimeLixApiException ? ex.Message : FriendlyPlaybackFailure(ex));
+        }
+    }
+
+    private void ShowPlaybackRecoveryFailureIfExhausted(StreamItem item, bool isCatalog, string detail)
+    {
+        // ShowPlaybackRecoveryFailure clears the recovery status, so the failure shows once.
+        if (_playbackEngine.RecoveryExhausted && _playbackEngine.ShowingRecoveryStatus)
+        {
+            ShowPlaybackRecoveryFailure(item, isCatalog, detail);
+        }
+    }
 }
