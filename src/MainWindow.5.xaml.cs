@@ -107,6 +107,7 @@ public partial class MainWindow : Window, IDisposable
             if (result.Ok && !string.IsNullOrEmpty(result.Upstream))
             {
                 _apiClient.UseXtreamAccount(username, password, result.Upstream);
+                ErrorReports.SetAccount(username, password);
                 settings.LastWorkingDns = result.Upstream;
                 // The server that answered moves to the front of the saved list so the next login
                 // tries it first.
@@ -210,6 +211,7 @@ public partial class MainWindow : Window, IDisposable
     {
         _credentialStore.Clear();
         _apiClient.ClearSession();
+        ErrorReports.SetAccount(string.Empty, string.Empty);
         // The cross-search cache is reset and its request cancelled so no results from the old
         // account show up after the next login.
         _catalogCrossSearchItems = Array.Empty<StreamItem>();
