@@ -267,6 +267,7 @@ public partial class MainWindow
         }
         catch (MimeLixApiException exception)
         {
+            RecordListFailure(exception, CancellationToken.None);
             LiveCategoryCountTextBlock.Text = "Falha ao carregar";
             LiveStatusTextBlock.Text = exception.Message;
         }
@@ -563,6 +564,7 @@ public partial class MainWindow
                 return;
             }
 
+            RecordListFailure(exception, cancellationToken);
             _currentLiveChannels = Array.Empty<StreamItem>();
             UpdateLiveQualityOptions(null);
             LiveChannelCountTextBlock.Text = "0";
@@ -760,5 +762,31 @@ public partial class MainWindow
         }
 
         LiveVideoView.EnsureSurfaceLayout();
+    }
+
+    /// <summary>
+    /// Requests the playing channel again, as after a retry click or a stream format change. A
+    /// channel no longer on screen is left alone; the next play uses the new settings anyway.
+    /// </summary>
+    private void ReplayCurrentLiveIfVisible()
+    {
+        if (_currentLiveItem is not { } channel || LivePanel.Visibility != Visibility.Visible)
+        {
+            return;
+        }
+
+        TaskObserver.Forget(PlayLiveChannelAsync(channel), "live-replay");
+    }
+
+    private void ToggleLiveFullscreen()
+    {
+        if (_isLiveFullscreen)
+        {
+            ExitLiveFullscreen();
+        }
+        else
+        {
+            EnterLiveNativeFullscreen();
+        }
     }
 }
