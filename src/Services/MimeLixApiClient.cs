@@ -288,7 +288,7 @@ public sealed class MimeLixApiClient
     private static MimeLixApiException Fail(string action, string message, Exception cause)
     {
         PerformanceLog.Write($"API {action} falhou: {cause.GetType().Name}: {cause.Message}");
-        return new MimeLixApiException(message);
+        return new MimeLixApiException(message, cause);
     }
 
     private static StreamItem ToStreamItem(CatalogKind kind, JsonObject o)

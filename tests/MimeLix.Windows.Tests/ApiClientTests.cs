@@ -126,5 +126,7 @@ public class ApiClientTests(StubServerFixture stub) : IClassFixture<StubServerFi
 
         Assert.StartsWith("O servidor recusou", refused.Message);
         Assert.StartsWith("Servidor indisponivel", down.Message);
+        Assert.False(UpstreamHealth.IsServerFailure(refused.InnerException!, CancellationToken.None));
+        Assert.True(UpstreamHealth.IsServerFailure(down.InnerException!, CancellationToken.None));
     }
 }
