@@ -6,7 +6,7 @@ using MimeLix.Windows.Services;
 namespace MimeLix.Windows.Tests;
 
 /// <summary>
-/// A loopback XMLTV source: answers every request with Body, or with 500 while Broken.
+/// A loopback XMLTV source: answers every request with Body.
 /// </summary>
 internal sealed class XmltvSource : IDisposable
 {
@@ -26,8 +26,7 @@ internal sealed class XmltvSource : IDisposable
     }
 
     public string Url { get; }
-    public string Body { get; set; }
-    public bool Broken { get; set; }
+    public string Body { get; }
 
     public static string Time(DateTimeOffset time) => time.ToUniversalTime().ToString("yyyyMMddHHmmss +0000");
 
@@ -39,7 +38,6 @@ internal sealed class XmltvSource : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch { return; }
             byte[] bytes = Encoding.UTF8.GetBytes(Body);
-            context.Response.StatusCode = Broken ? 500 : 200;
             context.Response.SendChunked = true;
             await context.Response.OutputStream.WriteAsync(bytes);
             context.Response.Close();
