@@ -8,8 +8,8 @@ public sealed record EpgRefreshUpdate(
     EpgLoadResult Result);
 
 /// <summary>
-/// NoSources: nothing to load. Cached: the guide on disk was used. Fresh: the guide was just
-/// downloaded. Updated: a cached guide was shown first and a newer download replaced it.
+/// NoSources: nothing to load. Fresh: the guide on disk is recent, no download. Cached: an older
+/// guide on disk is shown while the sources download. Updated: the result of that download.
 /// </summary>
 public enum EpgRefreshStage
 {
