@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Threading;
 using MimeLix.Windows.Services;
 
 namespace MimeLix.Windows;
@@ -13,6 +14,7 @@ public partial class App : Application
         "MimeLix TV");
 
     private readonly GlobalExceptionCoordinator _exceptions;
+    private MainWindow? _window;
 
     public App()
     {
@@ -39,6 +41,9 @@ public partial class App : Application
         };
 
         InitializeErrorReports();
+
+        _window = new MainWindow();
+        _window.Show();
     }
 
     private bool HandleIncident(string origin, Exception exception, bool runtimeIsTerminating) =>
@@ -49,20 +54,58 @@ public partial class App : Application
     /// A fatal incident leaves a crash report in the "falhas" folder; one the app survives is only
     /// logged.
     /// </summary>
-    private static void RecordIncident(GlobalExceptionIncident incident, GlobalExceptionDecision decision)
+    private void RecordIncident(GlobalExceptionIncident incident, GlobalExceptionDecision decision)
     {
         var report = decision.Disposition == GlobalExceptionDisposition.Terminate
-            ? Path.GetFileName(CrashReportWriter.Write(Path.Combine(DataFolder, "falhas"), incident, decision, null))
+            ? Path.GetFileName(CrashReportWriter.Write(Path.Combine(DataFolder, "falhas"), incident, decision, CrashContext()))
             : "none";
         PerformanceLog.Write(
             $"Unhandled exception origin={incident.Origin} disposition={decision.Disposition} " +
             $"category={decision.Category} reason={decision.Reason} report={report}");
     }
 
-    private static void PersistEmergencyState()
+    /// <summary>
+    /// Without the window's context the report is still written.
+    /// </summary>
+    private string? CrashContext()
     {
+        try
+        {
+            return OnWindow(window => window.BuildCrashContext());
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The window saves playback progress, resume points, settings and the log; the last two are
+    /// flushed here as well for a failure before the window exists.
+    /// </summary>
+    private void PersistEmergencyState()
+    {
+        OnWindow(window =>
+        {
+            window.PersistEmergencyState();
+            return true;
+        });
         AppSettingsStore.Flush();
         PerformanceLog.Flush();
+    }
+
+    /// <summary>
+    /// The window's state belongs to the UI thread. A failure on another thread waits for it at
+    /// most two seconds, because a stuck UI thread may be the failure.
+    /// </summary>
+    private T? OnWindow<T>(Func<MainWindow, T> read)
+    {
+        var window = _window;
+        if (window is null)
+            return default;
+        return window.Dispatcher.CheckAccess()
+            ? read(window)
+            : window.Dispatcher.Invoke(() => read(window), DispatcherPriority.Send, CancellationToken.None, TimeSpan.FromSeconds(2));
     }
 
     private static void Terminate(GlobalExceptionIncident incident, GlobalExceptionDecision decision) =>
