@@ -256,8 +256,8 @@ public partial class MainWindow
                 LiveCategoryCountTextBlock.Text = "Servidor instável";
                 LiveStatusTextBlock.Text = ServerUnstableMessage;
                 // Retries are scheduled only for an empty result caused by the server and for
-                // unexpected exceptions. An MimeLixApiException shows its message and is not
-                // retried.
+                // unexpected exceptions. An MimeLixApiException shows its message and is retried
+                // only when the server caused it.
                 ScheduleListRetry(AppSection.Live, () => LoadLiveCategoriesAsync(categoryHints));
             }
             else
@@ -270,6 +270,12 @@ public partial class MainWindow
             RecordListFailure(exception, CancellationToken.None);
             LiveCategoryCountTextBlock.Text = "Falha ao carregar";
             LiveStatusTextBlock.Text = exception.Message;
+            // The client reports a timeout or an HTTP 5xx as this exception, not as an empty list.
+            if (ListFailedBecauseOfServer)
+            {
+                LiveStatusTextBlock.Text = ServerUnstableMessage;
+                ScheduleListRetry(AppSection.Live, () => LoadLiveCategoriesAsync(categoryHints));
+            }
         }
         catch
         {
@@ -569,6 +575,11 @@ public partial class MainWindow
             UpdateLiveQualityOptions(null);
             LiveChannelCountTextBlock.Text = "0";
             LiveStatusTextBlock.Text = exception.Message;
+            if (ListFailedBecauseOfServer)
+            {
+                LiveStatusTextBlock.Text = ServerUnstableMessage;
+                ScheduleListRetry(AppSection.Live, () => RetryLiveChannelsAsync(category));
+            }
         }
         catch
         {
