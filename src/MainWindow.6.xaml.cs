@@ -384,8 +384,7 @@ public partial class MainWindow : Window, IDisposable
         {
             EpgRefreshButton.IsEnabled = false;
             EpgStatusTextBlock.Text = "Atualizando EPG...";
-            // The typed address is loaded as entered but stored trimmed. It is saved only after a
-            // successful load.
+            // The typed address is loaded as entered, then stored trimmed with the other settings.
             await EnsureEpgLoadedAsync(force: true);
             EpgSourceTextBox.Text = EpgSourceTextBox.Text.Trim();
             SaveCurrentSettings();
