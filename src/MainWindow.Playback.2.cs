@@ -667,6 +667,8 @@ public partial class MainWindow
         // next timer tick.
         _playbackEngine.NotifyNetworkRestored();
         TaskObserver.Forget(TryRecoverPlaybackAsync(), "network-restore");
+        // Error reports queued while offline go out now that the internet is back.
+        ErrorReports.FlushInBackground();
     }
 
     private async Task TryRecoverPlaybackAsync()
