@@ -530,7 +530,9 @@ namespace MimeLix.Windows
                 return;
             // While anything is opening, buffering, playing or paused, the check is put off for 10
             // minutes instead of 6 hours.
-            if (_playbackEngine.PlaybackState is PlaybackState.Opening or PlaybackState.Buffering or PlaybackState.Playing or PlaybackState.Paused)
+            // The engine reports opening as Loading, then Prepared until the first frame, and a long
+            // buffering as Stalled.
+            if (_playbackEngine.PlaybackState is PlaybackState.Loading or PlaybackState.Prepared or PlaybackState.Buffering or PlaybackState.Stalled or PlaybackState.Playing or PlaybackState.Paused)
             {
                 _updateTimer.Interval = TimeSpan.FromMinutes(10);
                 return;
