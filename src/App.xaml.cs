@@ -81,17 +81,24 @@ public partial class App : Application
 
     /// <summary>
     /// The window saves playback progress, resume points, settings and the log; the last two are
-    /// flushed here as well for a failure before the window exists.
+    /// flushed here as well for a failure before the window exists, or while its UI thread is
+    /// stuck (OnWindow then throws TimeoutException).
     /// </summary>
     private void PersistEmergencyState()
     {
-        OnWindow(window =>
+        try
         {
-            window.PersistEmergencyState();
-            return true;
-        });
-        AppSettingsStore.Flush();
-        PerformanceLog.Flush();
+            OnWindow(window =>
+            {
+                window.PersistEmergencyState();
+                return true;
+            });
+        }
+        finally
+        {
+            AppSettingsStore.Flush();
+            PerformanceLog.Flush();
+        }
     }
 
     /// <summary>
