@@ -253,7 +253,10 @@ public partial class MainWindow : Window, IDisposable
             return;
         }
 
-        var playbackItem = _selectedCatalogItem.Kind == CatalogKind.Series ? GetDefaultSeriesEpisodeStreamItem() : _selectedCatalogItem;
+        // Play and restart act on the episode on the player (the one clicked, or the next one);
+        // with nothing on it, a series plays its default episode.
+        var playbackItem = _currentCatalogPlaybackItem
+            ?? (_selectedCatalogItem.Kind == CatalogKind.Series ? GetDefaultSeriesEpisodeStreamItem() : _selectedCatalogItem);
         if (playbackItem == null)
         {
             if (_selectedCatalogItem.Kind == CatalogKind.Series)
