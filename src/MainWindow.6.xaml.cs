@@ -289,7 +289,7 @@ public partial class MainWindow : Window, IDisposable
         // Shown only for series with playable content and an existing next episode. Call this
         // again after the preferred episode changes.
         CatalogDetailNextEpisodeButton.Visibility = CanPlaySelectedCatalogContent()
-            && _currentCatalogKind == CatalogKind.Series
+            && _selectedCatalogItem?.Kind == CatalogKind.Series
             && ResolveAdjacentSeriesEpisode(1) != null ? Visibility.Visible : Visibility.Collapsed;
     }
 
