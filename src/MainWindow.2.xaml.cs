@@ -522,6 +522,8 @@ public partial class MainWindow : Window
                     if (!firstPaintLogged)
                     {
                         firstPaintLogged = true;
+                        // The first row on screen takes the place of the loading text.
+                        HomeRowsLoadingPanel.Visibility = Visibility.Collapsed;
                         PerformanceLog.Write($"Home firstRow heading={def.Heading} elapsedMs={loadWatch.ElapsedMilliseconds}");
                     }
                 }
