@@ -88,6 +88,16 @@ public partial class MainWindow : Window
         TaskObserver.Forget(LoadHomeVisualsAsync(), "home-visuals-retry");
     }
 
+    /// <summary>
+    /// The rows' horizontal scrollers would take the wheel and hold the page still, so the wheel
+    /// scrolls the Home page wherever the pointer is; the rows move with their arrows.
+    /// </summary>
+    private void HomePanel_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+    {
+        HomePanel.ScrollToVerticalOffset(HomePanel.VerticalOffset - e.Delta);
+        e.Handled = true;
+    }
+
     private void HomeCatalogRowScrollViewer_Loaded(object sender, RoutedEventArgs e)
     {
         QueueHomeCatalogRowNavigationUpdate(sender as ScrollViewer);
