@@ -7,8 +7,9 @@ namespace MimeLix.Windows.Services;
 
 /// <summary>
 /// The program's client of the Xtream-style server the login picked: player_api.php for the
-/// catalog, the play paths and xmltv.php. Every request goes through ApiRetryPolicy; stream lists
-/// are kept a few minutes per kind and category, details and series in CatalogDetailMemoryCache.
+/// catalog, the play paths and xmltv.php. Every request goes through ApiRetryPolicy; category lists
+/// are kept a few minutes per kind and stream lists per kind and category, so the Home rows and the
+/// warm-ups read the copy; details and series are kept in CatalogDetailMemoryCache.
 /// Failures throw MimeLixApiException; a cancellation the caller asked for passes through as is.
 /// </summary>
 public sealed class MimeLixApiClient
@@ -20,6 +21,7 @@ public sealed class MimeLixApiClient
     private readonly ApiRetryPolicy _retry = ApiRetryPolicy.Default;
     private readonly CatalogDetailMemoryCache _details = new();
     private readonly Dictionary<StreamCacheKey, CacheEntry<IReadOnlyList<StreamItem>>> _streams = new();
+    private readonly Dictionary<CatalogKind, CacheEntry<IReadOnlyList<CatalogCategory>>> _categories = new();
     private readonly object _gate = new();
     private volatile Session? _session;
 
@@ -63,11 +65,31 @@ public sealed class MimeLixApiClient
             CatalogKind.Vod => "get_vod_categories",
             _ => "get_series_categories",
         };
-        var node = await GetJsonAsync(RequireSession(), action, string.Empty, ct);
-        return Objects(node)
+        var session = RequireSession();
+        lock (_gate)
+        {
+            if (_categories.TryGetValue(kind, out var entry) && entry.ExpiresAt > DateTimeOffset.UtcNow)
+            {
+                return entry.Value;
+            }
+        }
+
+        var node = await GetJsonAsync(session, action, string.Empty, ct);
+        IReadOnlyList<CatalogCategory> categories = Objects(node)
             .Select(o => new CatalogCategory(Text(o, "category_id"), Text(o, "category_name")))
             .Where(category => category.Id.Length > 0)
             .ToList();
+        lock (_gate)
+        {
+            // An empty list is not kept: after a server hiccup the retry asks the server again.
+            if (categories.Count > 0 && ReferenceEquals(_session, session))
+            {
+                _categories[kind] = new CacheEntry<IReadOnlyList<CatalogCategory>>(
+                    categories, DateTimeOffset.UtcNow + StreamListLifetime);
+            }
+        }
+
+        return categories;
     }
 
     /// <summary>A null category asks for every stream of the kind.</summary>
@@ -245,6 +267,7 @@ public sealed class MimeLixApiClient
         lock (_gate)
         {
             _streams.Clear();
+            _categories.Clear();
         }
 
         _details.Clear();
