@@ -126,8 +126,9 @@ public sealed class MimeLixApiClient
 
         lock (_gate)
         {
-            // A list that arrives after a logout or an account change is not kept.
-            if (ReferenceEquals(_session, session))
+            // A list that arrives after a logout or an account change is not kept, nor an empty
+            // one, which the list loads ask for again while the server is failing.
+            if (items.Count > 0 && ReferenceEquals(_session, session))
             {
                 _streams[key] = new CacheEntry<IReadOnlyList<StreamItem>>(
                     items, DateTimeOffset.UtcNow + StreamListLifetime);
