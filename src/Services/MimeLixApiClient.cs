@@ -66,12 +66,9 @@ public sealed class MimeLixApiClient
             _ => "get_series_categories",
         };
         var session = RequireSession();
-        lock (_gate)
+        if (TryGetCached(_categories, kind, out var cached))
         {
-            if (_categories.TryGetValue(kind, out var entry) && entry.ExpiresAt > DateTimeOffset.UtcNow)
-            {
-                return entry.Value;
-            }
+            return cached;
         }
 
         var node = await GetJsonAsync(session, action, string.Empty, ct);
@@ -79,16 +76,7 @@ public sealed class MimeLixApiClient
             .Select(o => new CatalogCategory(Text(o, "category_id"), Text(o, "category_name")))
             .Where(category => category.Id.Length > 0)
             .ToList();
-        lock (_gate)
-        {
-            // An empty list is not kept: after a server hiccup the retry asks the server again.
-            if (categories.Count > 0 && ReferenceEquals(_session, session))
-            {
-                _categories[kind] = new CacheEntry<IReadOnlyList<CatalogCategory>>(
-                    categories, DateTimeOffset.UtcNow + StreamListLifetime);
-            }
-        }
-
+        Keep(_categories, kind, categories, session);
         return categories;
     }
 
@@ -98,17 +86,9 @@ public sealed class MimeLixApiClient
     {
         var session = RequireSession();
         var key = new StreamCacheKey(kind, categoryId ?? string.Empty);
-        lock (_gate)
+        if (TryGetCached(_streams, key, out var cached))
         {
-            if (_streams.TryGetValue(key, out var entry))
-            {
-                if (entry.ExpiresAt > DateTimeOffset.UtcNow)
-                {
-                    return entry.Value;
-                }
-
-                _streams.Remove(key);
-            }
+            return cached;
         }
 
         var action = kind switch
@@ -124,17 +104,7 @@ public sealed class MimeLixApiClient
             .Where(item => item.Id > 0)
             .ToList();
 
-        lock (_gate)
-        {
-            // A list that arrives after a logout or an account change is not kept, nor an empty
-            // one, which the list loads ask for again while the server is failing.
-            if (items.Count > 0 && ReferenceEquals(_session, session))
-            {
-                _streams[key] = new CacheEntry<IReadOnlyList<StreamItem>>(
-                    items, DateTimeOffset.UtcNow + StreamListLifetime);
-            }
-        }
-
+        Keep(_streams, key, items, session);
         return items;
     }
 
@@ -258,6 +228,43 @@ public sealed class MimeLixApiClient
             .Where(entry => entry.S > 0 && entry.E > entry.S)
             .OrderBy(entry => entry.S)
             .ToList();
+    }
+
+    private bool TryGetCached<TKey, T>(Dictionary<TKey, CacheEntry<IReadOnlyList<T>>> cache, TKey key, out IReadOnlyList<T> value)
+        where TKey : notnull
+    {
+        lock (_gate)
+        {
+            if (cache.TryGetValue(key, out var entry))
+            {
+                if (entry.ExpiresAt > DateTimeOffset.UtcNow)
+                {
+                    value = entry.Value;
+                    return true;
+                }
+
+                cache.Remove(key);
+            }
+        }
+
+        value = Array.Empty<T>();
+        return false;
+    }
+
+    /// <summary>
+    /// A list that arrives after a logout or an account change is not kept, nor an empty one,
+    /// which the list loads ask for again while the server is failing.
+    /// </summary>
+    private void Keep<TKey, T>(Dictionary<TKey, CacheEntry<IReadOnlyList<T>>> cache, TKey key, IReadOnlyList<T> value, Session session)
+        where TKey : notnull
+    {
+        lock (_gate)
+        {
+            if (value.Count > 0 && ReferenceEquals(_session, session))
+            {
+                cache[key] = new CacheEntry<IReadOnlyList<T>>(value, DateTimeOffset.UtcNow + StreamListLifetime);
+            }
+        }
     }
 
     private Session RequireSession() =>
