@@ -58,14 +58,7 @@ public sealed class ByteBudgetLruCache<TKey, TValue> where TKey : notnull
     {
         lock (_gate)
         {
-            if (!_map.Remove(key, out var node))
-            {
-                return false;
-            }
-
-            _order.Remove(node);
-            _currentBytes -= node.Value.SizeBytes;
-            return true;
+            return RemoveLocked(key);
         }
     }
 
@@ -113,13 +106,16 @@ public sealed class ByteBudgetLruCache<TKey, TValue> where TKey : notnull
         }
     }
 
-    private void RemoveLocked(TKey key)
+    private bool RemoveLocked(TKey key)
     {
-        if (_map.Remove(key, out var node))
+        if (!_map.Remove(key, out var node))
         {
-            _order.Remove(node);
-            _currentBytes -= node.Value.SizeBytes;
+            return false;
         }
+
+        _order.Remove(node);
+        _currentBytes -= node.Value.SizeBytes;
+        return true;
     }
 
     private (int Count, long Bytes) EvictLocked(long maxBytes, int maxEntries)
