@@ -274,6 +274,17 @@ public partial class MainWindow : Window, IDisposable
 
         if (forceFreshStart)
         {
+            // The title still loaded keeps its position and stops first, so the play below does
+            // not save it again over the cleared resume point.
+            if (_playbackEngine.HasMedia)
+            {
+                PersistPlaybackProgress(force: true);
+                StopPlayerProgressTimer();
+                StopPlaybackRecoveryTimer();
+                StopPlaybackRenderTimer();
+                _playbackEngine.Stop();
+            }
+
             _continuity.RestartFromBeginning(playbackItem);
         }
 

@@ -61,6 +61,21 @@ public sealed class PlaybackContinuityTests : IDisposable
     }
 
     [Fact]
+    public void RestartAfterSavingThePlayingPositionStartsAtZero()
+    {
+        var continuity = Create();
+        continuity.SetLastWatched(Movie);
+        _player.PositionMs = 2_400_000;
+
+        // "Assistir do inicio" saves the loaded title, stops it, then clears its resume point.
+        continuity.PersistProgress(Movie, force: true);
+        continuity.RestartFromBeginning(Movie);
+
+        Assert.Equal(0, continuity.GetResumeSeekMs(Movie));
+        Assert.Empty(continuity.GetContinueWatching(CatalogKind.Vod, 6));
+    }
+
+    [Fact]
     public void FinishedMovieLeavesContinueWatching()
     {
         var continuity = Create();
