@@ -318,11 +318,6 @@ public partial class MainWindow : Window, IDisposable
 
     private void CatalogDetailStop_Click(object sender, RoutedEventArgs e)
     {
-        if (!_playbackEngine.HasMedia)
-        {
-            return;
-        }
-
         StopCatalogPlayer();
         SpeakCatalogPlaybackStatus(PlaybackStatusCopy.Stopped(_selectedCatalogItem));
     }
