@@ -129,6 +129,7 @@ public partial class MainWindow
             _nativeVolume = Math.Clamp(volume, 0, 100);
             _playbackEngine.SetVolume(_nativeVolume);
             SyncNativeVolumeSliders(_nativeVolume);
+            SaveCurrentSettings();
             ShowPlayerChrome();
         };
     }
