@@ -224,8 +224,9 @@ public partial class MainWindow
             return;
         }
 
-        var earliest = ordered[0].Start;
-        var latest = ordered.Max(program => program.Stop);
+        // Local time, as the blocks show it; the short EPG gives its times in UTC.
+        var earliest = ordered[0].Start.ToLocalTime();
+        var latest = ordered.Max(program => program.Stop).ToLocalTime();
         // The axis is stretched to include now, so the now line stays on the axis even when every
         // programme is past or future. It is then clamped back to the window.
         if (now < earliest) earliest = now;
