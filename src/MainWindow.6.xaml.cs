@@ -238,12 +238,12 @@ public partial class MainWindow : Window, IDisposable
 
     private void CatalogDetailPlay_Click(object sender, RoutedEventArgs e)
     {
-        _ = StartSelectedCatalogPlaybackAsync();
+        TaskObserver.Forget(StartSelectedCatalogPlaybackAsync(), "catalog-play");
     }
 
     private void CatalogDetailRestart_Click(object sender, RoutedEventArgs e)
     {
-        _ = StartSelectedCatalogPlaybackAsync(forceFreshStart: true);
+        TaskObserver.Forget(StartSelectedCatalogPlaybackAsync(forceFreshStart: true), "catalog-restart");
     }
 
     private async Task StartSelectedCatalogPlaybackAsync(bool forceFreshStart = false)
@@ -261,7 +261,7 @@ public partial class MainWindow : Window, IDisposable
         {
             if (_selectedCatalogItem.Kind == CatalogKind.Series)
             {
-                _ = EnsureSeriesPlaybackContextAsync(_selectedCatalogItem, _windowLifetimeCts.Token);
+                TaskObserver.Forget(EnsureSeriesPlaybackContextAsync(_selectedCatalogItem, _windowLifetimeCts.Token), "series-context");
                 SpeakCatalogPlaybackStatus(new UserPlaybackStatus("Temporada", "Escolha um episódio disponível", false, false));
             }
             else
@@ -313,7 +313,7 @@ public partial class MainWindow : Window, IDisposable
 
     private void CatalogDetailFullscreen_Click(object sender, RoutedEventArgs e)
     {
-        _ = EnterCatalogFullscreenAsync();
+        TaskObserver.Forget(EnterCatalogFullscreenAsync(), "catalog-fullscreen");
     }
 
     private void CatalogDetailStop_Click(object sender, RoutedEventArgs e)
@@ -430,7 +430,7 @@ public partial class MainWindow : Window, IDisposable
         }
 
         e.Handled = true;
-        _ = EnqueueChannelNumbersAsync(pressedDigits);
+        TaskObserver.Forget(EnqueueChannelNumbersAsync(pressedDigits), "channel-number");
     }
 
     private void HandlePossibleChannelNumber(char pressedDigit)
@@ -440,7 +440,7 @@ public partial class MainWindow : Window, IDisposable
 
     private void HandlePossibleChannelDigits(IEnumerable<char> pressedDigits)
     {
-        _ = EnqueueChannelNumbersAsync(pressedDigits);
+        TaskObserver.Forget(EnqueueChannelNumbersAsync(pressedDigits), "channel-number");
     }
 
     private async Task<bool> HandlePossibleChannelNumberAsync(char pressedDigit)
