@@ -368,13 +368,6 @@ public partial class MainWindow : Window, IDisposable
             return;
         }
 
-        if (!typing && e.Key == Key.G && _currentLiveItem != null)
-        {
-            TogglePlayerInfo();
-            e.Handled = true;
-            return;
-        }
-
         if (e.Key != Key.Escape)
             return;
 

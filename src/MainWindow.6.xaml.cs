@@ -19,10 +19,6 @@ namespace MimeLix.Windows;
 public partial class MainWindow : Window, IDisposable
 {
     private AppViewQualityInfo _appViewQualityInfo = FallbackViewQuality;
-    // Set only where a collapsed template is swapped in; left null, the search box takes the
-    // simple visual-state path.
-    private ControlTemplate? _collapsedGlobalSearchTemplate;
-    private bool _isBuilderGlobalSearchTemplateActive;
     private bool _isChannelNumberEntryActive;
     // Digits typed so far for the channel-number jump.
     private string _channelNumberInput = "";
@@ -352,34 +348,12 @@ public partial class MainWindow : Window, IDisposable
             : null;
     }
 
-    private async Task ApplyCollapsedGlobalSearchTextBoxVisualStateAsync(string text, bool isFocused)
+    private Task ApplyCollapsedGlobalSearchTextBoxVisualStateAsync(string text, bool isFocused)
     {
         var hasText = !string.IsNullOrWhiteSpace(text);
         VisualStateManager.GoToState(GlobalSearchTextBox, hasText ? "HasText" : "NoText", false);
-
-        if (_isBuilderGlobalSearchTemplateActive
-            && ReferenceEquals(GlobalSearchTextBox.Template, _collapsedGlobalSearchTemplate))
-        {
-            GlobalSearchTextBox.UpdateLayout();
-            if (isFocused)
-            {
-                VisualStateManager.GoToState(GlobalSearchTextBox, "Focused", false);
-            }
-
-            GlobalSearchTextBox.InvalidateVisual();
-            // The one-millisecond delay yields to the dispatcher so the swapped template is
-            // applied first. Passing through NoText before the real state forces the HasText
-            // visuals to be reapplied, since GoToState does nothing when the state is unchanged.
-            await Task.Delay(1);
-            VisualStateManager.GoToState(GlobalSearchTextBox, "NoText", false);
-            VisualStateManager.GoToState(GlobalSearchTextBox, hasText ? "HasText" : "NoText", false);
-            VisualStateManager.GoToState(GlobalSearchTextBox, isFocused ? "Focused" : "Unfocused", false);
-            GlobalSearchTextBox.UpdateLayout();
-        }
-        else
-        {
-            VisualStateManager.GoToState(GlobalSearchTextBox, isFocused ? "Focused" : "Unfocused", false);
-        }
+        VisualStateManager.GoToState(GlobalSearchTextBox, isFocused ? "Focused" : "Unfocused", false);
+        return Task.CompletedTask;
     }
 
     private void EpgRefresh_Click(object sender, RoutedEventArgs e)

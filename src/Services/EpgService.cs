@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
@@ -211,13 +210,9 @@ public sealed class EpgService : IDisposable
         try
         {
             using var file = File.OpenRead(path);
-            // Guides are often served as .xml.gz without a Content-Encoding header.
-            bool gzip = file.ReadByte() == 0x1f && file.ReadByte() == 0x8b;
-            file.Position = 0;
-            using Stream stream = gzip ? new GZipStream(file, CompressionMode.Decompress) : file;
-            return Parse(stream, now - KeepPastPrograms, cancellationToken);
+            return Parse(file, now - KeepPastPrograms, cancellationToken);
         }
-        catch (Exception exception) when (exception is XmlException or IOException or InvalidDataException)
+        catch (Exception exception) when (exception is XmlException or IOException)
         {
             PerformanceLog.Write($"EPG snapshot unreadable file={Path.GetFileName(path)} error={exception.Message}");
             return null;
