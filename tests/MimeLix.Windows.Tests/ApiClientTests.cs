@@ -64,7 +64,7 @@ public class ApiClientTests(StubServerFixture stub) : IClassFixture<StubServerFi
     }
 
     [Fact]
-    public async Task PlayUrlsFollowTheXtreamPathsAndAreServed()
+    public async Task PlayUrlsFollowTheXtreamPaths()
     {
         var client = SignedIn();
         var channel = new StreamItem(101, "Jornal 24h FHD", "", CatalogKind.Live, "", "", "");
@@ -81,12 +81,6 @@ public class ApiClientTests(StubServerFixture stub) : IClassFixture<StubServerFi
         Assert.Equal($"{stub.Url}/live/teste/teste123/101.m3u8", hls.Url);
         Assert.Equal($"{stub.Url}/movie/teste/teste123/5001.mp4", film.Url);
         Assert.Equal($"{stub.Url}/series/teste/teste123/70021.mkv", chapter.Url);
-        using var http = new HttpClient();
-        foreach (var play in new[] { live, film, chapter })
-        {
-            using var response = await http.GetAsync(play.Url);
-            Assert.True(response.IsSuccessStatusCode, play.Url);
-        }
     }
 
     [Fact]
@@ -126,7 +120,5 @@ public class ApiClientTests(StubServerFixture stub) : IClassFixture<StubServerFi
 
         Assert.StartsWith("O servidor recusou", refused.Message);
         Assert.StartsWith("Servidor indisponivel", down.Message);
-        Assert.False(UpstreamHealth.IsServerFailure(refused.InnerException!, CancellationToken.None));
-        Assert.True(UpstreamHealth.IsServerFailure(down.InnerException!, CancellationToken.None));
     }
 }

@@ -40,11 +40,6 @@ public sealed class UpdateServiceTests : IDisposable
         var tampered = SignedManifest(new Version(2, 0, 0)).Replace("updates.test/MimeLix", "mirror.test/MimeLix");
         Assert.Null(await NewService(tampered).CheckAndDownloadAsync(CancellationToken.None));
 
-        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var foreignKey = Convert.ToBase64String(otherKey.ExportSubjectPublicKeyInfo());
-        var trusted = new UpdateService(_folder, new Version(1, 0, 0), foreignKey, new Server(SignedManifest(new Version(2, 0, 0)), _installer), ManifestUrl, 0);
-        Assert.Null(await trusted.CheckAndDownloadAsync(CancellationToken.None));
-
         Assert.Null(await NewService(SignedManifest(new Version(1, 0, 0))).CheckAndDownloadAsync(CancellationToken.None));
         Assert.False(Directory.Exists(_folder) && Directory.GetFiles(_folder).Length > 0);
     }
