@@ -507,6 +507,11 @@ public partial class MainWindow : Window
             // Categories for both kinds must finish before any row is built. A non-cancellation
             // failure here leaves the try, and the finally shows the error panel.
             await Task.WhenAll(categoryTasks).ConfigureAwait(true);
+            // A server failure comes back as empty lists; it leaves the try the same way.
+            if (ListFailedBecauseOfServer && categoryTasks.All(task => task.Result.Count == 0))
+            {
+                return;
+            }
 
             // Shared across every row — assigned BEFORE LoadRow so rows
             // signal what they chose and subsequent rows dedup against it.
@@ -582,12 +587,6 @@ public partial class MainWindow : Window
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
         }
-        catch (MimeLixApiException error)
-        {
-            // Remembered before the finally block asks whether the server caused the failure.
-            RecordListFailure(error, cancellationToken);
-            throw;
-        }
         finally
         {
             // The error panel only replaces the loading panel when there were no earlier rows.
@@ -657,14 +656,17 @@ public partial class MainWindow : Window
         }
         catch (Exception error) when (!cancellationToken.IsCancellationRequested)
         {
-            // A failed row is only a missing row, so the rows that did load still show. A server
-            // failure is remembered, which lets the caller schedule a retry when no row loaded.
-            RecordListFailure(error, cancellationToken);
+            // A failed row is only a missing row, so the rows that did load still show.
             PerformanceLog.Write($"Home row failed heading={heading} error={DescribeException(error)}");
             return null;
         }
 
-        ListLoadSucceeded();
+        // An empty list may be a server hiccup, which must not end the failure streak.
+        if (streams.Count > 0)
+        {
+            ListLoadSucceeded();
+        }
+
         // Recent puts the newest additions first. Discover shuffles with a seed that changes once a
         // day, so the 20-minute refresh keeps the row and the next day brings other titles.
         Random random = new(DateOnly.FromDateTime(DateTime.Today).DayNumber);

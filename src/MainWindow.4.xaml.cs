@@ -636,13 +636,14 @@ namespace MimeLix.Windows
         private UpstreamHealth? _upstreamHealth;
 
         /// <summary>
-        /// List loads report to the health record: RecordListFailure counts server failures and
-        /// ListLoadSucceeded clears them. On the third failure in a row, at most once a minute,
-        /// FailOverUpstreamAsync moves the session to another saved server.
+        /// The client hands each server failure of a list load to RecordListFailure, which counts
+        /// it; ListLoadSucceeded clears the count. On the third failure in a row, at most once a
+        /// minute, FailOverUpstreamAsync moves the session to another saved server.
         /// </summary>
         private void InitializeUpstreamFailover()
         {
             _upstreamHealth = new UpstreamHealth();
+            _apiClient.ListServerFailed += RecordListFailure;
         }
 
         /// <summary>

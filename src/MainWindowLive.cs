@@ -256,8 +256,8 @@ public partial class MainWindow
                 LiveCategoryCountTextBlock.Text = "Servidor instável";
                 LiveStatusTextBlock.Text = ServerUnstableMessage;
                 // Retries are scheduled only for an empty result caused by the server and for
-                // unexpected exceptions. An MimeLixApiException shows its message and is retried
-                // only when the server caused it.
+                // unexpected exceptions. An MimeLixApiException shows its message and is not
+                // retried.
                 ScheduleListRetry(AppSection.Live, () => LoadLiveCategoriesAsync(categoryHints));
             }
             else
@@ -267,15 +267,8 @@ public partial class MainWindow
         }
         catch (MimeLixApiException exception)
         {
-            RecordListFailure(exception, CancellationToken.None);
             LiveCategoryCountTextBlock.Text = "Falha ao carregar";
             LiveStatusTextBlock.Text = exception.Message;
-            // The client reports a timeout or an HTTP 5xx as this exception, not as an empty list.
-            if (ListFailedBecauseOfServer)
-            {
-                LiveStatusTextBlock.Text = ServerUnstableMessage;
-                ScheduleListRetry(AppSection.Live, () => LoadLiveCategoriesAsync(categoryHints));
-            }
         }
         catch
         {
@@ -570,16 +563,10 @@ public partial class MainWindow
                 return;
             }
 
-            RecordListFailure(exception, cancellationToken);
             _currentLiveChannels = Array.Empty<StreamItem>();
             UpdateLiveQualityOptions(null);
             LiveChannelCountTextBlock.Text = "0";
             LiveStatusTextBlock.Text = exception.Message;
-            if (ListFailedBecauseOfServer)
-            {
-                LiveStatusTextBlock.Text = ServerUnstableMessage;
-                ScheduleListRetry(AppSection.Live, () => RetryLiveChannelsAsync(category));
-            }
         }
         catch
         {

@@ -10,7 +10,9 @@ namespace MimeLix.Windows.Services;
 /// catalog, the play paths and xmltv.php. Every request goes through ApiRetryPolicy; category lists
 /// are kept a few minutes per kind and stream lists per kind and category, so the Home rows and the
 /// warm-ups read the copy; details and series are kept in CatalogDetailMemoryCache.
-/// Failures throw MimeLixApiException; a cancellation the caller asked for passes through as is.
+/// A server-side failure of a category or stream list goes to ListServerFailed and reads as an
+/// empty list; other failures throw MimeLixApiException; a cancellation the caller asked for
+/// passes through as is.
 /// </summary>
 public sealed class MimeLixApiClient
 {
@@ -39,6 +41,12 @@ public sealed class MimeLixApiClient
         };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("VLC/3.0.4 LibVLC/3.0.4");
     }
+
+    /// <summary>
+    /// A category or stream list failed on the server's side (UpstreamHealth.IsServerFailure); the
+    /// list load then returns an empty list, which is not kept.
+    /// </summary>
+    public event Action<Exception, CancellationToken>? ListServerFailed;
 
     /// <summary>The server base URL, or "" while signed out.</summary>
     public string Upstream => _session?.Upstream ?? string.Empty;
@@ -71,7 +79,7 @@ public sealed class MimeLixApiClient
             return cached;
         }
 
-        var node = await GetJsonAsync(session, action, string.Empty, ct);
+        var node = await GetJsonAsync(session, action, string.Empty, ct, isList: true);
         IReadOnlyList<CatalogCategory> categories = Objects(node)
             .Select(o => new CatalogCategory(Text(o, "category_id"), Text(o, "category_name")))
             .Where(category => category.Id.Length > 0)
@@ -98,7 +106,7 @@ public sealed class MimeLixApiClient
             _ => "get_series",
         };
         var filter = categoryId is null ? string.Empty : $"&category_id={Uri.EscapeDataString(categoryId)}";
-        var node = await GetJsonAsync(session, action, filter, ct);
+        var node = await GetJsonAsync(session, action, filter, ct, isList: true);
         IReadOnlyList<StreamItem> items = Objects(node)
             .Select(o => ToStreamItem(kind, o))
             .Where(item => item.Id > 0)
@@ -282,7 +290,7 @@ public sealed class MimeLixApiClient
     }
 
     private async Task<JsonNode?> GetJsonAsync(
-        Session session, string action, string query, CancellationToken ct)
+        Session session, string action, string query, CancellationToken ct, bool isList = false)
     {
         var url = $"{session.Upstream}/player_api.php?username={Uri.EscapeDataString(session.Username)}"
             + $"&password={Uri.EscapeDataString(session.Password)}&action={action}{query}";
@@ -310,6 +318,13 @@ public sealed class MimeLixApiClient
         {
             throw Fail(action, "O servidor enviou uma resposta invalida.", ex);
         }
+        catch (Exception ex) when (isList && UpstreamHealth.IsServerFailure(ex, ct))
+        {
+            // No list, as for a server hiccup; nothing is kept for it.
+            PerformanceLog.Write($"API {action} falhou no servidor: {ex.GetType().Name}: {ex.Message}");
+            ListServerFailed?.Invoke(ex, ct);
+            return null;
+        }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException)
         {
             throw Fail(action, "Servidor indisponivel no momento. Tente de novo.", ex);
@@ -319,7 +334,7 @@ public sealed class MimeLixApiClient
     private static MimeLixApiException Fail(string action, string message, Exception cause)
     {
         PerformanceLog.Write($"API {action} falhou: {cause.GetType().Name}: {cause.Message}");
-        return new MimeLixApiException(message, cause);
+        return new MimeLixApiException(message);
     }
 
     private static StreamItem ToStreamItem(CatalogKind kind, JsonObject o)

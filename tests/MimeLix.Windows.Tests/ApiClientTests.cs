@@ -111,14 +111,19 @@ public class ApiClientTests(StubServerFixture stub) : IClassFixture<StubServerFi
     }
 
     [Fact]
-    public async Task ServerRefusalAndServerDownBecomeApiErrors()
+    public async Task ServerDownGivesAnEmptyListAndOneReportWhileARefusalThrows()
     {
-        var refused = await Assert.ThrowsAsync<MimeLixApiException>(
-            () => SignedIn(password: "outra").GetCategoriesAsync(CatalogKind.Live));
-        var down = await Assert.ThrowsAsync<MimeLixApiException>(
-            () => SignedIn(upstream: StubServerFixture.UnusedUrl()).GetStreamsAsync(CatalogKind.Live, null));
+        var reports = new List<Exception>();
+        var down = SignedIn(upstream: StubServerFixture.UnusedUrl());
+        var refusing = SignedIn(password: "outra");
+        down.ListServerFailed += (error, _) => reports.Add(error);
+        refusing.ListServerFailed += (error, _) => reports.Add(error);
 
+        Assert.Empty(await down.GetStreamsAsync(CatalogKind.Live, null));
+        var refused = await Assert.ThrowsAsync<MimeLixApiException>(() => refusing.GetCategoriesAsync(CatalogKind.Live));
+
+        Assert.IsType<HttpRequestException>(Assert.Single(reports));
         Assert.StartsWith("O servidor recusou", refused.Message);
-        Assert.StartsWith("Servidor indisponivel", down.Message);
+        Assert.Null(refused.InnerException);
     }
 }
