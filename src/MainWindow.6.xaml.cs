@@ -274,11 +274,7 @@ public partial class MainWindow : Window, IDisposable
             // not save it again over the cleared resume point.
             if (_playbackEngine.HasMedia)
             {
-                PersistPlaybackProgress(force: true);
-                StopPlayerProgressTimer();
-                StopPlaybackRecoveryTimer();
-                StopPlaybackRenderTimer();
-                _playbackEngine.Stop();
+                PersistAndStopCatalogPlayback();
             }
 
             _continuity.RestartFromBeginning(playbackItem);
