@@ -152,7 +152,7 @@ public sealed class MpvPlayer : IPlaybackAdapter, IDisposable, IPlaybackStatusSo
         {
             SetOption("network-timeout", NetworkTimeoutSecs);
             SetOption("stream-lavf-o", StreamLavfReconnect);
-            SetOption("tls-verify", "no");     // some IPTV providers serve expired/self-signed certs
+            SetOption("tls-verify", "yes");    // stream certificates are checked, as the API client's are
         }
 
         // Upscaling: `spline36` is the mpv-recommended high-quality resampler
