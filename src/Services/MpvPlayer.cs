@@ -888,10 +888,8 @@ public sealed class MpvPlayer : IPlaybackAdapter, IDisposable, IPlaybackStatusSo
         {
             sb.Append("Cookie: ").Append(cookies.Trim()).Append('\n');
         }
-        if (sb.Length > 0)
-        {
-            SetProperty("http-header-fields", sb.ToString());
-        }
+        // Set even when empty, so a stream without headers does not send the previous one's.
+        SetProperty("http-header-fields", sb.ToString());
     }
 
     private void SetOption(string name, string value)
