@@ -77,6 +77,9 @@ public sealed class MpvPlayer : IPlaybackAdapter, IDisposable, IPlaybackStatusSo
     private volatile PlaybackMediaStatus _mediaStatus;
     private string _currentMediaUrl = string.Empty;
     private PlaybackStreamKind _currentKind;
+    private string _currentReferer = string.Empty;
+    private string _currentCookies = string.Empty;
+    private LivePlaybackProfile _currentLiveProfile;
     private nint _boundHwnd;
     private long _durationMs;
     private long _positionMs;
@@ -298,6 +301,9 @@ public sealed class MpvPlayer : IPlaybackAdapter, IDisposable, IPlaybackStatusSo
             MpvNative.mpv_set_property_string(_handle, "pause", "no");
             _currentMediaUrl = url;
             _currentKind = kind;
+            _currentReferer = referer;
+            _currentCookies = cookies;
+            _currentLiveProfile = liveProfile;
             _hasMedia = true;
             _isPlaying = true;
             _durationMs = 0L;
@@ -370,7 +376,7 @@ public sealed class MpvPlayer : IPlaybackAdapter, IDisposable, IPlaybackStatusSo
 
         try
         {
-            Play(_currentMediaUrl, kind: _currentKind);
+            Play(_currentMediaUrl, _currentReferer, _currentCookies, _currentKind, _currentLiveProfile);
             return true;
         }
         catch (Exception ex)
