@@ -450,13 +450,12 @@ internal static class CatalogSearch
         }
 
         var contentHits = titleHits + extraHits + brandHits;
-        // With two or more tokens, an item qualifies only if the longest token has at least five
-        // characters and hits the title, the inferred brands or a title alias. Extra-field hits
-        // alone never qualify it. On equal lengths the earliest token is used, because
-        // OrderByDescending is stable.
+        // With two or more tokens, an item qualifies only if the longest token hits the title, the
+        // inferred brands or a title alias. Extra-field hits alone never qualify it. On equal
+        // lengths the earliest token is used, because OrderByDescending is stable.
         var longest = query.ContentTokens.OrderByDescending(token => token.Length).First();
-        var longestMatched = longest.Length >= 5
-            && (HasToken(doc.Title, doc.TitleWords, longest) || HasToken(doc.Brands, doc.BrandWords, longest) || TitleHasAlias(doc, longest));
+        var longestMatched =
+            HasToken(doc.Title, doc.TitleWords, longest) || HasToken(doc.Brands, doc.BrandWords, longest) || TitleHasAlias(doc, longest);
 
         if (query.ContentTokens.Length == 1)
         {

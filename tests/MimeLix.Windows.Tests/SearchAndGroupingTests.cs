@@ -22,6 +22,8 @@ public class SearchAndGroupingTests
         Assert.Equal(1, found[0].Id);
         Assert.DoesNotContain(found, item => item.Id == 3);
         Assert.Same(items, CatalogSearch.Filter(items, "  "));
+        // Two words of four letters or fewer still find the title that holds them.
+        Assert.Equal(4, Assert.Single(CatalogSearch.Filter([.. items, Item(4, "Star Wars")], "star wars")).Id);
     }
 
     [Fact]
