@@ -83,9 +83,12 @@ public sealed class NetworkAvailabilityMonitor : IDisposable
             available = true;
         }
 
+        // Only a repeat of the same state is dropped within 750 ms. The flag is already updated,
+        // so a dropped change of state would never be reported.
         var now = Environment.TickCount64;
         var previousNotify = Interlocked.Read(ref _lastNotifyTimestamp);
-        if (previousNotify != 0
+        if (previous == normalized
+            && previousNotify != 0
             && now - previousNotify < 750
             || Interlocked.CompareExchange(ref _lastNotifyTimestamp, now, previousNotify) != previousNotify)
         {
