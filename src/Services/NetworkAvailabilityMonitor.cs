@@ -70,17 +70,12 @@ public sealed class NetworkAvailabilityMonitor : IDisposable
 
         var normalized = available ? 1 : 0;
         var previous = Interlocked.Exchange(ref _available, normalized);
+        // On a sleep/wake transition always notify, with the link state read
+        // at wake: a suspend blinds this monitor, so subscribers hear the
+        // current state even when the flag did not change.
         if (previous == normalized && !alwaysNotify && !available)
         {
             return;
-        }
-        // On a sleep/wake transition always notify, reporting the link as
-        // available: a suspend blinds this monitor, and a link that came back
-        // during the blind window would otherwise leave the flag stuck at
-        // false, so subscribers get a recovery notification.
-        if (!available && alwaysNotify)
-        {
-            available = true;
         }
 
         // Only a repeat of the same state is dropped within 750 ms. The flag is already updated,
