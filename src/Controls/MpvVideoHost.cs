@@ -328,8 +328,11 @@ public sealed class MpvVideoHost : HwndHost, IRecoverableVideoSurfaceAdapter
         }
 
         var wasTransient = previousWidth < MinimumRenderablePixelSize || previousHeight < MinimumRenderablePixelSize;
+        // EnsureReady raises SurfaceChanged itself on a move into Ready, so this raises it only
+        // for a surface that was already Ready.
+        var wasReady = _rendererState == RenderDeviceState.Ready;
         EnsureReady("Resize");
-        if (wasTransient && IsSurfaceReady)
+        if (wasTransient && wasReady && IsSurfaceReady)
         {
             SurfaceChanged?.Invoke(this, EventArgs.Empty);
         }
