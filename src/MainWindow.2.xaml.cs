@@ -594,7 +594,12 @@ public partial class MainWindow : Window
             // later call tries again.
             if (!rowLoadSucceeded && !hadExistingRows)
             {
-                _homeVisualsLoaded = false;
+                // A newer load that replaced this one owns the loaded flag.
+                if (_homeVisualCts is null || ReferenceEquals(_homeVisualCts, loadCts))
+                {
+                    _homeVisualsLoaded = false;
+                }
+
                 // Only the current load may change the panels or schedule a retry.
                 if (ReferenceEquals(_homeVisualCts, loadCts))
                 {
