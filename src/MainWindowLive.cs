@@ -95,9 +95,9 @@ public partial class MainWindow
         }
         finally
         {
-            StreamItem.EpgLoadInProgress = false;
             if (_epgLoadCts == loadCts)
             {
+                StreamItem.EpgLoadInProgress = false;
                 _epgLoadCts = null;
                 EpgRefreshButton.IsEnabled = true;
                 if (!cancellationToken.IsCancellationRequested)
@@ -105,8 +105,8 @@ public partial class MainWindow
                     await RefreshLiveEpgBindingsAsync(cancellationToken);
                 }
             }
-            // The load always disposes its own CTS, but it clears the shared field only while it
-            // still owns it.
+            // The load always disposes its own CTS, but it clears the shared field and the
+            // in-progress flag only while it still owns them.
             loadCts.Dispose();
         }
     }
