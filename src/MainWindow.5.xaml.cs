@@ -161,7 +161,7 @@ public partial class MainWindow : Window, IDisposable
                 // A server replied and refused the login, so stored credentials are dropped and
                 // TryAutoLoginAsync will not retry them on the next start.
                 _credentialStore.Clear();
-                ShowLoginError(result.Error ?? "Nenhum servidor respondeu. Verifique sua conexao.");
+                ShowLoginError(result.Error ?? "Usuario ou senha invalidos.");
             }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
