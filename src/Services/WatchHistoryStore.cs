@@ -203,6 +203,7 @@ public sealed class WatchHistoryStore
         {
             LastPositionMs = 0;
             LastDurationMs = 0;
+            ScheduleSaveLastWatched();
         }
     }
 
