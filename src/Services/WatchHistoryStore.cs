@@ -634,8 +634,12 @@ public sealed class WatchHistoryStore
             var json = JsonSerializer.Serialize(payload, CompactJson);
             WriteAllTextAtomic(_lastWatchedPath, json);
         }
-        catch
+        catch (Exception ex)
         {
+            // The dirty flag was cleared before the write, so it is set again and a later save
+            // tries once more.
+            PerformanceLog.Write($"LastWatched save failed: {ex.GetType().Name}");
+            Interlocked.Exchange(ref _dirtyLastWatched, 1);
         }
     }
 
@@ -716,8 +720,10 @@ public sealed class WatchHistoryStore
             var json = JsonSerializer.Serialize(entries, CompactJson);
             WriteAllTextAtomic(_continueWatchingPath, json);
         }
-        catch
+        catch (Exception ex)
         {
+            PerformanceLog.Write($"ContinueWatching save failed: {ex.GetType().Name}");
+            Interlocked.Exchange(ref _dirtyContinueWatching, 1);
         }
     }
 
@@ -749,8 +755,10 @@ public sealed class WatchHistoryStore
                 CompactJson);
             WriteAllTextAtomic(_episodeProgressPath, json);
         }
-        catch
+        catch (Exception ex)
         {
+            PerformanceLog.Write($"EpisodeProgress save failed: {ex.GetType().Name}");
+            Interlocked.Exchange(ref _dirtyEpisodeProgress, 1);
         }
     }
 
@@ -802,8 +810,10 @@ public sealed class WatchHistoryStore
             var json = JsonSerializer.Serialize(payload, CompactJson);
             WriteAllTextAtomic(_watchedEpisodesPath, json);
         }
-        catch
+        catch (Exception ex)
         {
+            PerformanceLog.Write($"WatchedEpisodes save failed: {ex.GetType().Name}");
+            Interlocked.Exchange(ref _dirtyWatchedEpisodes, 1);
         }
     }
 
