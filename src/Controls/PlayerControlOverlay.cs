@@ -1316,9 +1316,14 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
             return $"{(int)time.TotalMinutes}:{time.Seconds:00}";
         }
 
+        // Paints run on the UI thread, so each format is made once and shared rather than left to
+        // the finalizer after every paint.
+        private static System.Drawing.StringFormat? _centerText;
+        private static System.Drawing.StringFormat? _ellipsisText;
+
         private static System.Drawing.StringFormat CenterText()
         {
-            return new System.Drawing.StringFormat
+            return _centerText ??= new System.Drawing.StringFormat
             {
                 Alignment = System.Drawing.StringAlignment.Center,
                 LineAlignment = System.Drawing.StringAlignment.Center
@@ -1327,7 +1332,7 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
 
         private static System.Drawing.StringFormat EllipsisText()
         {
-            return new System.Drawing.StringFormat
+            return _ellipsisText ??= new System.Drawing.StringFormat
             {
                 Trimming = System.Drawing.StringTrimming.EllipsisCharacter,
                 FormatFlags = System.Drawing.StringFormatFlags.NoWrap
