@@ -161,8 +161,6 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
             AccessibleRole = System.Windows.Forms.AccessibleRole.ToolBar;
             // The panel never takes keyboard focus on click, so keys keep reaching the host.
             SetStyle(System.Windows.Forms.ControlStyles.Selectable, false);
-
-            _hoverWatchdog.Tick += HoverWatchdog_Tick;
         }
 
         /// <summary>
@@ -249,6 +247,15 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
             }
 
             Invalidate();
+        }
+
+        /// <summary>
+        /// The timer's handler is attached with each handle, so a recreated handle has it again.
+        /// </summary>
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            _hoverWatchdog.Tick += HoverWatchdog_Tick;
         }
 
         /// <summary>
