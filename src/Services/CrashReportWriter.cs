@@ -30,7 +30,7 @@ public static class CrashReportWriter
         // Without an explicit timestamp, local time is used.
         var moment = timestamp ?? DateTimeOffset.Now;
         var incidentId = Guid.NewGuid().ToString("N");
-        var process = Process.GetCurrentProcess();
+        using var process = Process.GetCurrentProcess();
         var entryAssembly = Assembly.GetEntryAssembly() ?? typeof(CrashReportWriter).Assembly;
         var informationalVersion = CustomAttributeExtensions
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>(entryAssembly)?.InformationalVersion;
