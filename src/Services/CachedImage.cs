@@ -346,7 +346,7 @@ public static class CachedImage
 
                 return (ImageSource?)image;
             }
-            catch
+            catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 return null;
             }
@@ -430,7 +430,7 @@ public static class CachedImage
             var bytes = Convert.FromBase64String(source[(commaIndex + 1)..]);
             return await DecodeImageBytesAsync(bytes, decodeWidth).ConfigureAwait(false);
         }
-        catch
+        catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             return null;
         }
@@ -476,7 +476,7 @@ public static class CachedImage
 
             return image;
         }
-        catch
+        catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             return null;
         }
