@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using MimeLix.Windows.Services;
-using LibVLCSharp.Shared;
 using Color = System.Windows.Media.Color;
 using Control = System.Windows.Controls.Control;
 using Size = System.Windows.Size;

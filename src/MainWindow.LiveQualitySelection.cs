@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Windows.Controls;
 using MimeLix.Windows.Services;
-using LibVLCSharp.Shared;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Screen = System.Windows.Forms.Screen;
 
