@@ -83,8 +83,8 @@ public static class CornerClip
         // Within half a pixel of the current geometry, the existing clip is kept and not
         // reassigned on every layout pass.
         if (element.Clip is RectangleGeometry existing && !existing.IsFrozen
-            && WidthClose(existing.Rect.Width, width) && WidthClose(existing.Rect.Height, height)
-            && WidthClose(existing.RadiusX, radius) && WidthClose(existing.RadiusY, radius))
+            && WithinHalfPixel(existing.Rect.Width, width) && WithinHalfPixel(existing.Rect.Height, height)
+            && WithinHalfPixel(existing.RadiusX, radius) && WithinHalfPixel(existing.RadiusY, radius))
         {
             return;
         }
@@ -110,7 +110,7 @@ public static class CornerClip
         }
     }
 
-    private static bool WidthClose(double left, double right)
+    private static bool WithinHalfPixel(double left, double right)
     {
         return Math.Abs(left - right) < 0.5;
     }
