@@ -551,7 +551,7 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
                 // The hit strip is wider and 28 px tall, so the 4 px track is easy to grab.
                 _progressHitRect = new System.Drawing.Rectangle(66, Math.Max(0, Height - 32), Math.Max(1, Width - 132), 28);
                 _progressKnobRect = System.Drawing.Rectangle.Empty;
-                var vodControlY = Math.Max(SkipStepSeconds, (Height - 48) / 2);
+                var vodControlY = Math.Max(10, (Height - 48) / 2);
                 _playRect = new System.Drawing.Rectangle(14, vodControlY, 48, 48);
                 // The skip buttons need at least 560 px, and the volume slider at least 520 px.
                 // Below those widths the rectangles stay empty and are neither drawn nor hit.
