@@ -950,9 +950,9 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
 
             using var shadow = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(100, 0, 0, 0));
             FillRoundRect(g, shadow, new System.Drawing.Rectangle(rect.X + 1, rect.Y + 2, rect.Width, rect.Height), 12);
-            using var bgPath = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(250, 12, 12, 12));
+            using var background = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(250, 12, 12, 12));
             using var border = new System.Drawing.Pen(System.Drawing.Color.FromArgb(160, 160, 160), 1.2f);
-            FillRoundRect(g, bgPath, rect, 12);
+            FillRoundRect(g, background, rect, 12);
             DrawRoundRect(g, border, rect, 12);
             using var textBrush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
             g.DrawString(label, font, textBrush, rect, CenterText());
