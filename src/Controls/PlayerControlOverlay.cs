@@ -839,11 +839,11 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
                 DrawNetflixArrowHead(g, iconColor, cx, cy, radius, 270f, pointRight: false);
             }
 
-            using var label = new System.Drawing.Font("Segoe UI", 8.6f, System.Drawing.FontStyle.Bold);
+            using var labelFont = new System.Drawing.Font("Segoe UI", 8.6f, System.Drawing.FontStyle.Bold);
             using var labelBrush = new System.Drawing.SolidBrush(iconColor);
             var digits = SkipStepSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
             var labelRect = new System.Drawing.RectangleF(cx - 12, cy - 5.5f, 24, 16);
-            g.DrawString(digits, label, labelBrush, labelRect, CenterText());
+            g.DrawString(digits, labelFont, labelBrush, labelRect, CenterText());
             g.Restore(state);
         }
 
