@@ -551,7 +551,7 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
                 // The hit strip is wider and 28 px tall, so the 4 px track is easy to grab.
                 _progressHitRect = new System.Drawing.Rectangle(66, Math.Max(0, Height - 32), Math.Max(1, Width - 132), 28);
                 _progressKnobRect = System.Drawing.Rectangle.Empty;
-                var vodControlY = Math.Max(SkipStepSeconds, (Height - 48) / 2);
+                var vodControlY = Math.Max(10, (Height - 48) / 2);
                 _playRect = new System.Drawing.Rectangle(14, vodControlY, 48, 48);
                 // The skip buttons need at least 560 px, and the volume slider at least 520 px.
                 // Below those widths the rectangles stay empty and are neither drawn nor hit.
@@ -839,11 +839,11 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
                 DrawNetflixArrowHead(g, iconColor, cx, cy, radius, 270f, pointRight: false);
             }
 
-            using var label = new System.Drawing.Font("Segoe UI", 8.6f, System.Drawing.FontStyle.Bold);
+            using var labelFont = new System.Drawing.Font("Segoe UI", 8.6f, System.Drawing.FontStyle.Bold);
             using var labelBrush = new System.Drawing.SolidBrush(iconColor);
             var digits = SkipStepSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
             var labelRect = new System.Drawing.RectangleF(cx - 12, cy - 5.5f, 24, 16);
-            g.DrawString(digits, label, labelBrush, labelRect, CenterText());
+            g.DrawString(digits, labelFont, labelBrush, labelRect, CenterText());
             g.Restore(state);
         }
 
@@ -950,9 +950,9 @@ public sealed class PlayerControlOverlay : WindowsFormsHost
 
             using var shadow = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(100, 0, 0, 0));
             FillRoundRect(g, shadow, new System.Drawing.Rectangle(rect.X + 1, rect.Y + 2, rect.Width, rect.Height), 12);
-            using var bgPath = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(250, 12, 12, 12));
+            using var background = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(250, 12, 12, 12));
             using var border = new System.Drawing.Pen(System.Drawing.Color.FromArgb(160, 160, 160), 1.2f);
-            FillRoundRect(g, bgPath, rect, 12);
+            FillRoundRect(g, background, rect, 12);
             DrawRoundRect(g, border, rect, 12);
             using var textBrush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
             g.DrawString(label, font, textBrush, rect, CenterText());
