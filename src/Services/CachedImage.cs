@@ -344,7 +344,7 @@ public static class CachedImage
                     image.Freeze();
                 }
 
-                return (ImageSource?)image;
+                return image;
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
