@@ -148,7 +148,7 @@ public static class ChannelGroups
     // stays deterministic.
     public static IReadOnlyList<ChannelGroup> Group(IEnumerable<StreamItem> items)
     {
-        var order = new Dictionary<string, List<ChannelVariant>>();
+        var buckets = new Dictionary<string, List<ChannelVariant>>();
         var keys = new List<string>();
         var titles = new Dictionary<string, string>();
         foreach (var item in items)
@@ -156,10 +156,10 @@ public static class ChannelGroups
             var variant = VariantOf(item);
             var baseName = Parse(item.Name).Base;
             var key = GroupKey(baseName);
-            if (!order.TryGetValue(key, out var bucket))
+            if (!buckets.TryGetValue(key, out var bucket))
             {
                 bucket = [];
-                order[key] = bucket;
+                buckets[key] = bucket;
                 keys.Add(key);
                 titles[key] = baseName; // first rendition wins, original casing kept
             }
@@ -171,7 +171,7 @@ public static class ChannelGroups
         {
             // Index is the position within this channel's bucket. For "TNT HD", "TNT FHD HEVC" and
             // "TNT FHD", the result is FHD, then FHD H265, then HD.
-            var variants = order[key]
+            var variants = buckets[key]
                 .Select((variant, index) => (Variant: variant, Index: index))
                 .OrderByDescending(pair => QualityRank(pair.Variant.Quality))
                 .ThenBy(pair => pair.Variant.IsHevc ? 1 : 0)
