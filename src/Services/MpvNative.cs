@@ -111,7 +111,7 @@ internal static class MpvNative
 
     /// <summary>
     /// All overloads share one entry point; the format must match the out type: long with
-    /// MpvFormatInt64, double with MpvFormatDouble, int with MpvFormatFlag, or mpv writes the wrong
+    /// FORMAT_INT64, double with FORMAT_DOUBLE, int with FORMAT_FLAG, or mpv writes the wrong
     /// width.
     /// </summary>
     [DllImport(DllName, EntryPoint = "mpv_get_property", CallingConvention = CallingConvention.Cdecl)]
