@@ -31,7 +31,7 @@ namespace MimeLix.Windows.Services;
 ///     upscaling.
 ///
 /// Lifecycle:
-///   - Pause/Resume are independent properties; we never call mpv_unobserve to
+///   - Pause/Resume are independent properties; we never call mpv_unobserve_property to
 ///     avoid dropping future state updates.
 ///   - Dispose drains the event thread before mpv_terminate_destroy.
 /// </summary>
