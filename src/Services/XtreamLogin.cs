@@ -83,16 +83,16 @@ public static class XtreamLogin
 
                 // "enabled" pode vir como false ou como 0; qualquer outra coisa
                 // conta como habilitado, que e o jeito conservador de ler.
-                if (u.TryGetProperty("enabled", out var en)
-                    && (en.ValueKind == JsonValueKind.False
-                        || (en.ValueKind == JsonValueKind.Number && en.TryGetInt32(out var zv) && zv == 0)))
+                if (u.TryGetProperty("enabled", out var enabled)
+                    && (enabled.ValueKind == JsonValueKind.False
+                        || (enabled.ValueKind == JsonValueKind.Number && enabled.TryGetInt32(out var number) && number == 0)))
                 {
                     continue;
                 }
 
-                if (u.TryGetProperty("url", out var uu) && uu.ValueKind == JsonValueKind.String)
+                if (u.TryGetProperty("url", out var url) && url.ValueKind == JsonValueKind.String)
                 {
-                    AddUnique(list, uu.GetString());
+                    AddUnique(list, url.GetString());
                 }
             }
         }
