@@ -87,7 +87,7 @@ public partial class MainWindow : Window, IDisposable
             {
                 FranchiseKey = RecommendationFranchiseKey(item.Name),
                 TitleWords = RecommendationWords(item.Name),
-                Genres = RecommendationTokens(item.Genre, CatalogFirstPaintBatch),
+                Genres = RecommendationTokens(item.Genre, 12),
                 Cast = RecommendationTokens(item.Cast, 8),
                 Directors = RecommendationTokens(item.Director, 4),
                 Year = releaseYear
