@@ -343,7 +343,7 @@ public partial class MainWindow : Window, IDisposable
             ranked = await Task.Run(() =>
             {
                 var profile = RecommendationProfile.From(item);
-                return (IReadOnlyList<StreamItem>)candidates
+                return candidates
                     .Where(candidate => candidate.Kind == item.Kind && candidate.Id != item.Id && !candidate.IsSeriesEpisode)
                     .DistinctBy(candidate => candidate.Id)
                     .Select(candidate => (Item: candidate, Score: ScoreRecommendation(profile, RecommendationProfile.From(candidate))))
