@@ -676,7 +676,7 @@ public partial class MainWindow
     {
         if (sender is not DependencyObject source)
             return;
-        var parent = (DependencyObject?)source;
+        var parent = source;
         // The walk goes up at most 8 ancestors and uses the first Grid that holds a ScrollViewer.
         for (var i = 0; i < 8 && parent is not null; i++)
         {
