@@ -504,7 +504,7 @@ public partial class MainWindow
             return;
         }
 
-        (StreamItem? item, bool overlay) = GetPlaybackRecoveryContext();
+        (StreamItem? item, bool isCatalog) = GetPlaybackRecoveryContext();
         switch (args.Current)
         {
             case PlaybackState.Playing:
@@ -514,7 +514,7 @@ public partial class MainWindow
                 }
 
                 ClearPlaybackRecoveryStatus();
-                if (overlay)
+                if (isCatalog)
                 {
                     try { CatalogDetailPlayerStateTextBlock.Text = "REPRODUZINDO AGORA"; } catch { }
                 }
@@ -525,7 +525,7 @@ public partial class MainWindow
             case PlaybackState.Stalled:
                 if (item is not null)
                 {
-                    SpeakPlaybackStatus(item, overlay, _networkMonitor.IsAvailable
+                    SpeakPlaybackStatus(item, isCatalog, _networkMonitor.IsAvailable
                         ? PlaybackStatusCopy.Buffering(item)
                         : PlaybackStatusCopy.NoInternet(item));
                 }
@@ -534,15 +534,16 @@ public partial class MainWindow
             case PlaybackState.Error:
                 if (item is not null)
                 {
-                    // Outside the overlay an error is shown as a failure at once. In the overlay a
-                    // recovering status is shown until the engine reports recovery exhausted.
-                    if (!overlay || _playbackEngine.RecoveryExhausted)
+                    // Outside the catalog player an error is shown as a failure at once. In the
+                    // catalog player a recovering status is shown until the engine reports recovery
+                    // exhausted.
+                    if (!isCatalog || _playbackEngine.RecoveryExhausted)
                     {
-                        ShowPlaybackRecoveryFailure(item, overlay, args.Reason);
+                        ShowPlaybackRecoveryFailure(item, isCatalog, args.Reason);
                     }
                     else
                     {
-                        ShowPlaybackRecoveryStatus(item, overlay);
+                        ShowPlaybackRecoveryStatus(item, isCatalog);
                     }
                 }
                 break;
@@ -556,7 +557,7 @@ public partial class MainWindow
                 ReleaseDisplayKeepAwake();
                 if (item is not null)
                 {
-                    ShowPlaybackEnded(item, overlay);
+                    ShowPlaybackEnded(item, isCatalog);
                 }
                 break;
         }
@@ -647,20 +648,20 @@ public partial class MainWindow
             $"network available={available} playbackState={_playbackEngine.PlaybackState} " +
             $"exhausted={_playbackEngine.RecoveryExhausted} hasMedia={_playbackEngine.HasMedia}");
 
-        (StreamItem? item, bool overlay) = GetPlaybackRecoveryContext();
+        (StreamItem? item, bool isCatalog) = GetPlaybackRecoveryContext();
         // A drop only updates the status, and recovery is left to the timers.
         if (!available)
         {
             if (item is not null && _playbackEngine.HasMedia)
             {
-                SpeakPlaybackStatus(item, overlay, PlaybackStatusCopy.NoInternet(item));
+                SpeakPlaybackStatus(item, isCatalog, PlaybackStatusCopy.NoInternet(item));
             }
             return;
         }
 
         if (item is not null && _playbackEngine.HasMedia)
         {
-            SpeakPlaybackStatus(item, overlay, PlaybackStatusCopy.NetworkRestored(item));
+            SpeakPlaybackStatus(item, isCatalog, PlaybackStatusCopy.NetworkRestored(item));
         }
 
         // On restore the engine is told first, then a recovery pass starts without waiting for the
