@@ -446,11 +446,11 @@ public partial class MainWindow : Window
         var syncCurrentItem = GetCurrentPlaybackChromeItem();
         // These labels must stay in step with UpdateNativePlayerControls, or the chrome state
         // flips between two texts.
-        var syncState = syncCurrentItem?.Kind == CatalogKind.Live ? "AO VIVO" : (syncCurrentItem?.Kind == CatalogKind.Series ? "SERIE" : "FILME");
+        var syncKindLabel = syncCurrentItem?.Kind == CatalogKind.Live ? "AO VIVO" : (syncCurrentItem?.Kind == CatalogKind.Series ? "SERIE" : "FILME");
         var syncTitle = syncCurrentItem?.Name ?? "Reproduzindo";
         var syncProgress = GetPlayerProgress(syncCurrentItem);
         _playerChrome.PushState(new PlayerChromeState(
-            syncTitle, _playbackEngine.IsPlaying, _playbackEngine.HasMedia, _nativeVolume, syncState,
+            syncTitle, _playbackEngine.IsPlaying, _playbackEngine.HasMedia, _nativeVolume, syncKindLabel,
             syncProgress.CanSeek, syncProgress.PositionMs, syncProgress.DurationMs));
     }
 
