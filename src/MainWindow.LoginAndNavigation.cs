@@ -456,7 +456,7 @@ public partial class MainWindow : Window, IDisposable
             return;
         }
 
-        _displayKeepAwakeActive = SetThreadExecutionState(0x80000001 | 0x00000002) != 0;
+        _displayKeepAwakeActive = SetThreadExecutionState(EsContinuous | EsSystemRequired | EsDisplayRequired) != 0;
     }
 
     private void ReleaseDisplayKeepAwake()

@@ -296,7 +296,7 @@ namespace MimeLix.Windows
             // 16 ms, about 60 times a second.
             _playbackRenderTimer.Interval = _playbackPlayer.UsesExternalPresenter
                 ? TimeSpan.FromMilliseconds(250)
-                : TimeSpan.FromMilliseconds(16);
+                : PlaybackFallbackRenderInterval;
             _playbackRenderTimer.Tick += PlaybackRenderTimer_Tick;
             _playbackRecoveryTimer.Interval = TimeSpan.FromSeconds(2);
             _playbackRecoveryTimer.Tick += PlaybackRecoveryTimer_Tick;
@@ -397,7 +397,7 @@ namespace MimeLix.Windows
                 return;
             if (enabled)
             {
-                int none = -2; // DWMWA_COLOR_NONE
+                int none = DwmwaColorNone;
                 DwmSetWindowAttribute(hwnd, DwmwaBorderColor, ref none, Marshal.SizeOf<int>());
             }
             else
